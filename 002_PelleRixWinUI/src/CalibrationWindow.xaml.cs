@@ -91,7 +91,7 @@ public partial class CalibrationWindow : Window
             {
                 shown.Status.Text = status;
                 AutomationProperties.SetName(shown.Status, row.Name + ": " + status);
-                if (row.State is CalibrationRowState.Applied or CalibrationRowState.Printed) Announce(shown.Status);
+                if (row.State is CalibrationRowState.Measured or CalibrationRowState.Failed) Announce(shown.Status);
             }
         }
 

@@ -43,7 +43,7 @@ public sealed partial class ConsoleModel
         Settings.File.Routes = recalled;
         // Every recalled app loses its denied state, so its routes are tried again.
         foreach (var pref in recalled) Routes.ClearDenied(pref.AppKey);
-        NoteEvent(EventLogKind.Action, EventWording.SceneRecalled(scene.Name, recalled.Count));
+        NoteEvent(EventLogKind.System, EventWording.SceneRecalled(scene.Name, recalled.Count));
         Commit();
         ScenesChanged?.Invoke();
         return recalled.Count;
@@ -71,6 +71,8 @@ public sealed partial class ConsoleModel
         Settings.Save(Log);
         int count = result.Saved.Routes.Count;
         Log($"saved scene \"{result.Saved.Name}\" ({count} app{(count == 1 ? "" : "s")})");
+        // The tray saves through here, so an open Scenes window hears of it too.
+        ScenesChanged?.Invoke();
         return result.Saved;
     }
 

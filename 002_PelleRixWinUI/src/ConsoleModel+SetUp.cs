@@ -45,7 +45,7 @@ public sealed partial class ConsoleModel
         if (app.Key.Length == 0 || string.IsNullOrEmpty(outputUid)) return null;
         // Refused when the key itself is protected or a running app with it is.
         if (AppIdentities.IsProtectedKey(app.Key) || IsProtectedApp(app.Key))
-            return AppIdentities.FailureText(new AppDropResult(app, AppDropFailure.Excluded));
+            return AppIdentities.FailureText(new AppDropResult(app, AppDropFailure.Protected));
         // Setting an app up also takes it off the hidden list.
         Settings.File.UserHidden.RemoveAll(h => string.Equals(h, app.Key, StringComparison.OrdinalIgnoreCase));
         var pref = Settings.Preference(app.Key);
@@ -76,7 +76,7 @@ public sealed partial class ConsoleModel
         if (!dropped.Ok || dropped.App == null) return AppIdentities.FailureText(dropped);
         var app = dropped.App;
         if (IsProtectedApp(app.Key))
-            return AppIdentities.FailureText(new AppDropResult(app, AppDropFailure.Excluded));
+            return AppIdentities.FailureText(new AppDropResult(app, AppDropFailure.Protected));
 
         var outputs = SetUpOutputs();
         var existing = Settings.Preference(app.Key);
@@ -92,10 +92,10 @@ public sealed partial class ConsoleModel
                 if (existing != null && outputUid != null && existing.AddOutput(outputUid, SetUpOutputName(outputUid)))
                     Commit(app.Key);
                 return null;
-            case SetUpAction.Remember:              // set up with one output
+            case SetUpAction.Create:                // set up with one output
                 if (outputUid != null) return SetUpApp(app, outputUid);
                 return null;
-            case SetUpAction.NoSpeaker:             // a new app with nowhere to go
+            case SetUpAction.NoOutput:              // a new app with nowhere to go
                 return "There is no speaker to send it to. Connect one, then drag the app in again.";
             default:
                 return null;
@@ -369,8 +369,8 @@ public sealed partial class ConsoleModel
         pref ??= EnsurePreference(strip);
         switch (TrayMixerLogic.SetFirstOutput(pref, deviceId, deviceName))
         {
-            case FirstOutputChange.NoWrite: return false;
-            case FirstOutputChange.Forgot:
+            case FirstOutputChange.Unchanged: return false;
+            case FirstOutputChange.ClearRoute:
                 // Forgot drops the whole preference, so the app plays where Windows sends it.
                 Settings.Remove(strip.Key);
                 Log($"{strip.Name} -> system default");

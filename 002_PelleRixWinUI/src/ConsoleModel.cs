@@ -358,7 +358,7 @@ public sealed partial class ConsoleModel : INotifyPropertyChanged
         licence.Changed += () =>
         {
             bool locked = !licence.State.Unlocked;
-            if (locked != Routes.IsLocked) NoteEvent(EventLogKind.Status, EventWording.Licence(locked));
+            if (locked != Routes.IsLocked) NoteEvent(EventLogKind.System, EventWording.Licence(locked));
             Routes.IsLocked = locked;
             Reconcile();
             Refresh();
@@ -1044,14 +1044,14 @@ public sealed partial class ConsoleModel : INotifyPropertyChanged
     public void TogglePaused()
     {
         Routes.IsPaused = !Routes.IsPaused;
-        NoteEvent(EventLogKind.Status, EventWording.Paused(Routes.IsPaused));
+        NoteEvent(EventLogKind.System, EventWording.Paused(Routes.IsPaused));
         Commit();
     }
 
     public void SetSuspended(bool suspended)
     {
         // Logged only on a real change; nothing is saved here.
-        if (suspended != Routes.IsSuspended) NoteEvent(EventLogKind.Status, EventWording.Sleep(suspended));
+        if (suspended != Routes.IsSuspended) NoteEvent(EventLogKind.System, EventWording.Sleep(suspended));
         Routes.IsSuspended = suspended;
         Reconcile();
         Refresh();
@@ -1262,11 +1262,11 @@ public sealed partial class ConsoleModel : INotifyPropertyChanged
     {
         string text = HealthLevel(key) switch
         {
-            RouteHealthLevel.Healthy => "Audio healthy",
+            RouteHealthLevel.Good => "Audio healthy",
             RouteHealthLevel.Unsteady => _healthTracker.CallModeKeys.Contains(key)
                 ? "Bluetooth headset in call mode (its microphone is in use): music quality is reduced"
                 : "Audio unsteady: clocks disagree",
-            RouteHealthLevel.DroppingOut => "Audio dropping out",
+            RouteHealthLevel.Dropping => "Audio dropping out",
             _ => "Audio not measured yet"
         };
         var counters = CountersFor(key);
@@ -1371,7 +1371,7 @@ public sealed partial class ConsoleModel : INotifyPropertyChanged
         {
             // The stored display name is used when non-empty, otherwise the key.
             var display = Settings.File.Routes.FirstOrDefault(p => string.Equals(p.AppKey, key, StringComparison.OrdinalIgnoreCase))?.DisplayName;
-            NoteEvent(EventLogKind.Limiter, EventWording.LimiterHolding(display is { Length: > 0 } ? display : key));
+            NoteEvent(EventLogKind.Level, EventWording.LimiterHolding(display is { Length: > 0 } ? display : key));
         }
     }
 

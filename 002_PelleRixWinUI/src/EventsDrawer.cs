@@ -30,8 +30,8 @@ namespace PelleRix.Win.UI
         {
             Id = ev.Id;
             Time = EventLog.Time(ev.At);
-            // The XAML DataTriggers compare this enum name against "File", "Connection", "Theme"
-            // and "Problem"; renaming a member drops its dot to Muted.
+            // The XAML DataTriggers compare this enum name against "Route", "Device", "Level"
+            // and "Error"; renaming a member drops its dot to Muted.
             KindName = ev.Kind.ToString();
             Message = ev.Message;
             Spoken = $"{Time}, {EventLogKinds.Title(ev.Kind)}: {ev.Message}";
@@ -197,10 +197,10 @@ namespace PelleRix.Win.UI
         {
             switch (kind)
             {
-                case EventLogKind.File: return "Accent";
-                case EventLogKind.Connection: return "Green";
-                case EventLogKind.Theme: return "Amber";
-                case EventLogKind.Problem: return "Red";
+                case EventLogKind.Route: return "Accent";
+                case EventLogKind.Device: return "Green";
+                case EventLogKind.Level: return "Amber";
+                case EventLogKind.Error: return "Red";
                 default: return "Muted";
             }
         }

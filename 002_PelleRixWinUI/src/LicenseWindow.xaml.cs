@@ -206,10 +206,8 @@ namespace PelleRix.Win.UI
                 // still be good.
                 _tone = result switch
                 {
-                    LicenseManager.ActivateResult.Activated => Tone.Good,
-                    LicenseManager.ActivateResult.AlreadyLicensed => Tone.Good,
-                    LicenseManager.ActivateResult.ServerUnreachable => Tone.Wait,
-                    LicenseManager.ActivateResult.ServerError => Tone.Wait,
+                    LicenseManager.ActivateResult.Ok => Tone.Good,
+                    LicenseManager.ActivateResult.Unreachable => Tone.Wait,
                     _ => Tone.Bad,
                 };
             }

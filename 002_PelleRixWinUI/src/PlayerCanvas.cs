@@ -62,8 +62,8 @@ public sealed class PlayerCanvas : FrameworkElement
         switch (_device)
         {
             case PlayerStyle.Cassette: DrawCassette(dc, dip); break;
-            case PlayerStyle.Cd: DrawCd(dc, dip); break;
-            case PlayerStyle.Laser: DrawLaser(dc, dip); break;
+            case PlayerStyle.CD: DrawCd(dc, dip); break;
+            case PlayerStyle.LaserDisc: DrawLaser(dc, dip); break;
             default: DrawGramophone(dc, dip); break;
         }
         dc.Pop();

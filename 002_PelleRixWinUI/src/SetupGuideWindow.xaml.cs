@@ -7,7 +7,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
 using PelleRix.Win.Core.Model;
-using PelleRix.Win.Core.Model.Onboarding;
+using static PelleRix.Win.Core.Model.Onboarding;
 using static PelleRix.Win.Core.Model.SetupGuideText;
 
 namespace PelleRix.Win.UI;
@@ -23,7 +23,7 @@ public partial class SetupGuideWindow : Window
     private Step _step = Step.Welcome;
     private PermissionState _permission = PermissionState.Unknown;
     private bool _announceGrant;
-    private ChimePhase _chime = ChimePhase.Idle;
+    private ChimePhase _chime = ChimePhase.NotPlayed;
     private bool? _heard;
     private bool _chimeKeyHadFocus;
 
@@ -153,10 +153,10 @@ public partial class SetupGuideWindow : Window
     {
         // Leaving Test mid-chime cancels the timer and resets the phase, so the heard question
         // never appears on another step.
-        if (next != Step.Test && _chime == ChimePhase.Playing)
+        if (next != Step.TestTone && _chime == ChimePhase.Playing)
         {
             _chimeTimer.Stop();
-            _chime = ChimePhase.Idle;
+            _chime = ChimePhase.NotPlayed;
         }
         // GoTo to the current step re-renders without announcing the title again.
         bool movedAway = next != _step;
@@ -205,7 +205,7 @@ public partial class SetupGuideWindow : Window
         // A tick after leaving Test or after a failed play is ignored.
         if (_chime != ChimePhase.Playing)
             return;
-        _chime = ChimePhase.AskingIfHeard;
+        _chime = ChimePhase.Played;
         Render(announceStep: false);
         Announce(HeardQuestionText);
         // A keyboard user's Play button is disabled, so move to YES — but only when they were
@@ -235,7 +235,7 @@ public partial class SetupGuideWindow : Window
         WordmarkText.Visibility = Show(_step == Step.Welcome);
         WelcomePanel.Visibility = Show(_step == Step.Welcome);
         PermissionPanel.Visibility = Show(_step == Step.Permission);
-        TestTonePanel.Visibility = Show(_step == Step.Test);
+        TestTonePanel.Visibility = Show(_step == Step.TestTone);
         DonePanel.Visibility = Show(_step == Step.Done);
 
         string status = PermissionNotice.StatusText(_permission, false);
@@ -331,7 +331,7 @@ public partial class SetupGuideWindow : Window
         _chimeKeyHadFocus = PlayChimeButton.IsKeyboardFocusWithin;
         if (!_model.PlayTestChime())
         {
-            _chime = ChimePhase.Unavailable;
+            _chime = ChimePhase.Failed;
             // The flag is kept only while a chime is playing.
             _chimeKeyHadFocus = false;
             Render(announceStep: false);

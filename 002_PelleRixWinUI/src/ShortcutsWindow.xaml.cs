@@ -20,23 +20,7 @@ namespace PelleRix.Win.UI;
 public partial class ShortcutsWindow : Window
 {
     /// <summary>The actions listed, one row each, in display order.</summary>
-    private static readonly HotKeyAction[] Listed =
-    {
-        HotKeyAction.Mute,
-        HotKeyAction.Talkback,
-        HotKeyAction.Popover,
-        HotKeyAction.PlayTest,
-        HotKeyAction.Sync,
-        HotKeyAction.PauseSounds,
-        HotKeyAction.SnoozeSounds,
-        HotKeyAction.Quit,
-        HotKeyAction.Volume,
-        HotKeyAction.ListenMic,
-        HotKeyAction.Preset1,
-        HotKeyAction.Preset2,
-        HotKeyAction.Preset3,
-        HotKeyAction.ClearPreset
-    };
+    private static readonly HotKeyAction[] Listed = Enum.GetValues<HotKeyAction>();
 
     private readonly ConsoleModel _model;
     private readonly List<ShortcutRow> _rows = new();
@@ -356,8 +340,8 @@ public partial class ShortcutsWindow : Window
         if ((held & ModifierKeys.Alt) != 0) { modifiers |= HotKeyModifiers.Alt; }
         if ((held & ModifierKeys.Control) != 0) { modifiers |= HotKeyModifiers.Control; }
         if ((held & ModifierKeys.Shift) != 0) { modifiers |= HotKeyModifiers.Shift; }
-        // The Windows key maps to the chord's Command flag.
-        if ((held & ModifierKeys.Windows) != 0) { modifiers |= HotKeyModifiers.Command; }
+        // The Windows key maps to the chord's Win flag.
+        if ((held & ModifierKeys.Windows) != 0) { modifiers |= HotKeyModifiers.Win; }
 
         return modifiers;
     }

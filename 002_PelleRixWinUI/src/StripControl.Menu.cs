@@ -17,13 +17,13 @@ public partial class StripControl
             menu.Items.Add(Item("Try Again", () => Model.TryAgain(Entry)));
         // The strip's saved preference reads as the truth.
         SilenceMode silence = Model.Settings.Preference(Entry.Key)?.EffectiveSilence
-                              ?? SilenceMode.Silenced;
+                              ?? SilenceMode.Attenuate;
         menu.Items.Add(Item("Turn the app down on its usual speaker (60 dB)"
-                            + (silence != SilenceMode.Open ? " ✓" : ""),
-            () => Model.SetSilence(Entry, SilenceMode.Silenced)));
+                            + (silence != SilenceMode.None ? " ✓" : ""),
+            () => Model.SetSilence(Entry, SilenceMode.Attenuate)));
         menu.Items.Add(Item("Also play on its usual speaker"
-                            + (silence == SilenceMode.Open ? " ✓" : ""),
-            () => Model.SetSilence(Entry, SilenceMode.Open)));
+                            + (silence == SilenceMode.None ? " ✓" : ""),
+            () => Model.SetSilence(Entry, SilenceMode.None)));
         menu.Items.Add(new Separator());
         // Captured now, so each action targets this strip even if Entry changes before the click.
         var model = Model;

@@ -354,7 +354,7 @@ public partial class StripControl : UserControl
         }
         // Style and Split rows show a check mark for their current state. The other rows are plain
         // actions.
-        if (row.Action is ChipMenuAction.Style or ChipMenuAction.Split)
+        if (row.Action is ChipMenuAction.SetSend or ChipMenuAction.SetSplit)
         {
             item.IsCheckable = true;
             item.IsChecked = row.Checked;
@@ -369,21 +369,21 @@ public partial class StripControl : UserControl
     {
         switch (row.Action)
         {
-            case ChipMenuAction.Bass:
+            case ChipMenuAction.OpenBass:
                 OpenBassEditor(chip);
                 break;
             // Runs only when the delay feature exists and the row names a speaker. Otherwise the
             // click does nothing.
-            case ChipMenuAction.Delay when OutputChipFeatures.Current.Delay is { } delay
+            case ChipMenuAction.OpenDelay when OutputChipFeatures.Current.Delay is { } delay
                                            && row.SpeakerUid is { Length: > 0 } speaker:
                 ShowEditor(OutputChipEditors.ShowDelay(this, chip.Name,
                     delay.Delay(speaker),
                     ms => delay.SetDelay(speaker, ms)));
                 break;
-            case ChipMenuAction.Split:
+            case ChipMenuAction.SetSplit:
                 OutputChipFeatures.Current.BassSplit?.SetSplit(appKey, chip.Uid, row.Split);
                 break;
-            case ChipMenuAction.Style when OutputChipFeatures.Current.ChannelSend is { } channelSend:
+            case ChipMenuAction.SetSend when OutputChipFeatures.Current.ChannelSend is { } channelSend:
                 // A row without a mode falls back to "stereo".
                 channelSend.SetMode(appKey, chip.Uid, row.Mode ?? "stereo");
                 break;

@@ -540,7 +540,7 @@ namespace PelleRix.Win.UI
             PauseKey.IsChecked = paused;
             // PAUSE can't be pressed while routing is locked; its tooltip still shows.
             PauseKey.IsEnabled = !paths;
-            PauseKey.ToolTip = TrayMixerLogic.PauseHelp(paths, Shortcut(HotKeyAction.TogglePaused));
+            PauseKey.ToolTip = TrayMixerLogic.PauseHelp(paths, Shortcut(HotKeyAction.TogglePause));
             ToolTipService.SetShowOnDisabled(PauseKey, true);
             AutomationProperties.SetName(PauseKey, pauseTitle);
             // OpenPlayer is read only here, so assigning it takes effect on the next footer pass.
@@ -548,15 +548,15 @@ namespace PelleRix.Win.UI
             PlayerButton.Visibility = playerBound ? Visibility.Visible : Visibility.Collapsed;
             // The column count follows the number of shown keys, so the row keeps no blank cell.
             KeysGrid.Columns = playerBound ? 3 : 2;
-            PlayerButton.ToolTip = TrayMixerLogic.PlayerHelp(Shortcut(HotKeyAction.OpenPlayer));
+            PlayerButton.ToolTip = TrayMixerLogic.PlayerHelp(Shortcut(HotKeyAction.OpenNowPlaying));
             VisualsKey.IsChecked = _model.VisualsOn;
-            VisualsKey.ToolTip = TrayMixerLogic.VisualsHelp(_model.VisualsOn, Shortcut(HotKeyAction.ToggleVisuals));
+            VisualsKey.ToolTip = TrayMixerLogic.VisualsHelp(_model.VisualsOn, Shortcut(HotKeyAction.ToggleVisualizer));
             // Name the EXACT remembered scene.
             ScenesText.Text = TrayMixerLogic.SceneTitle(_model.Settings.File.Scenes,
                 _model.Settings.File.Routes);
             ScenesButton.ToolTip = "Recall a scene or save the console as one";
             AutomationProperties.SetName(ScenesButton, ScenesText.Text);
-            OpenButton.ToolTip = TrayMixerLogic.ConsoleHelp(Shortcut(HotKeyAction.OpenTrayMixer));
+            OpenButton.ToolTip = TrayMixerLogic.ConsoleHelp(Shortcut(HotKeyAction.OpenConsole));
             // The picker buttons track routing lock every pass, not only on a strip
             // rebuild.
             foreach (var r in _rows)

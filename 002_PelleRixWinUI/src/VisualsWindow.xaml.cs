@@ -62,7 +62,7 @@ public partial class VisualsWindow : Window
             ? mode.ToString() : VisualsMode.Mandala.ToString();
         PalettePicker.ItemsSource = Enum.GetValues<VisualPalette>().Select(p => p.ToString()).ToList();
         PalettePicker.SelectedItem = Enum.TryParse<VisualPalette>(settings.VisualsPalette, out var palette)
-            ? palette.ToString() : VisualPalette.Auto.ToString();
+            ? palette.ToString() : VisualPalette.Spectrum.ToString();
         CycleKey.IsChecked = settings.VisualsCycle;
         FollowGlowKey.IsChecked = settings.VisualsFollowGlow;
         // Saved values are clamped before they reach the sliders, so an out-of-range file cannot
@@ -230,7 +230,7 @@ public partial class VisualsWindow : Window
         Picture.Mode = Enum.TryParse<VisualsMode>(ModePicker.SelectedItem as string, out var mode)
             ? mode : VisualsMode.Mandala;
         Picture.Palette = Enum.TryParse<VisualPalette>(PalettePicker.SelectedItem as string, out var palette)
-            ? palette : VisualPalette.Auto;
+            ? palette : VisualPalette.Spectrum;
         var modeName = Picture.Mode.ToString();
         Picture.Shape = VisualControls.Shape(modeName, ShapePicker.SelectedItem as string);
         Picture.Performance = VisualControls.ParsePerformance(PerformancePicker.SelectedItem as string);

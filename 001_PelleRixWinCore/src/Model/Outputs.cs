@@ -22,8 +22,6 @@ public enum FirstOutputChange { Unchanged, Changed, ClearRoute }
 
 public enum CalibrationRowState { Idle, Waiting, Measuring, Measured, Failed }
 
-public enum ChipMenuAction { None, OpenDelay, OpenBass, SetSplit, SetChannel }
-
 public enum SpeakerCalibrationFailureKind { TooFewClicks, Unsteady }
 
 /// <summary>
@@ -37,7 +35,5 @@ public enum RouteClockChoice { Speaker, Fixed }
 public enum RouteClockMode { Auto, Speaker, Fixed }
 
 public enum RouteHealthLevel { Good, Unsteady, Dropping }
-
-public enum RateAction { Already, Set, Unsupported, Bluetooth }
 
 public enum SetUpAction { None, AddOutput, Create, NoOutput }

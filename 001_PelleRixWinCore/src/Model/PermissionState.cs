@@ -4,16 +4,6 @@
 /// </summary>
 namespace PelleRix.Win.Core.Model;
 
-public enum PermissionKind
-{
-    Unknown,
-    Checking,
-    Granted,
-    Waiting,
-    Refused,
-    Inconclusive
-}
-
 /// <summary>
 /// Value equality, so two Inconclusive states are equal only if their reasons also match.
 /// </summary>

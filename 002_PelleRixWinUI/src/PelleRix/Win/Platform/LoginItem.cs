@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.IO;
 using Microsoft.Win32;
 using PelleRix.Win.Core.Model;
 
@@ -46,7 +47,7 @@ namespace PelleRix.Win.Platform
         /// true/false from the Run key; null when there is no mechanism this app can read.
         public static bool? IsEnabled()
         {
-            if (Mechanism == LoginMechanism.None) return null;
+            if (Mechanism == LoginMechanism.StartupTask) return null;
             try
             {
                 using var key = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run", writable: false);
@@ -64,7 +65,7 @@ namespace PelleRix.Win.Platform
         /// Returns a message for the caller to show. Disabling removes only a value that is demonstrably ours.
         public static string SetEnabled(bool on)
         {
-            if (Mechanism == LoginMechanism.None)
+            if (Mechanism == LoginMechanism.StartupTask)
             {
                 // Fall back to the Settings page, where the user can switch this on or off.
                 try
