@@ -976,6 +976,13 @@ public sealed partial class ConsoleModel : INotifyPropertyChanged
         if (!wanted && _duckTimer.IsEnabled) _duckTimer.Stop();
     }
 
+    /// <summary>The 25 ms duck tick. A start, stop or landing of the duck level is announced, and
+    /// may end the need for the timer (ducking switched off and the level back at 0).</summary>
+    void DuckTick()
+    {
+        if (Routes.TickDuck(Engine.Apps, DateTime.UtcNow)) { Changed(nameof(DuckDB)); UpdateDuckTimer(); }
+    }
+
     // --- Strip edits --------------------------------------------------------
 
     public void SetMuted(StripEntry strip, bool muted)

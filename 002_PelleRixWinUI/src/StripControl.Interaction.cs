@@ -271,6 +271,9 @@ public partial class StripControl
     void Slider_ModifierProbeMove(object sender, MouseEventArgs e) => Slider_ModifierProbe(sender, e);
     void Slider_ModifierProbePress(object sender, MouseButtonEventArgs e) => Slider_ModifierProbe(sender, e);
 
+    // Letting go of a fader or balance drag (or a held track click) seals its changes as one undo step.
+    void Slider_GestureEnded(object sender, MouseButtonEventArgs e) => Model?.EndUndoGesture();
+
     string ReadoutText(double value)
     {
         // -20.5 lies halfway between the -21 stop and the -20 floor.

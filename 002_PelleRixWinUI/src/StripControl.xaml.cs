@@ -419,7 +419,7 @@ public partial class StripControl : UserControl
         var next = OutputChipMenu.WithBass(current, dB);
         // Skips the model write when neither the bands nor the preset name would change.
         if (next.SameAs(current) && next.PresetName == current.PresetName) return;
-        model.SetEqualizer(entry, uid, next);
+        model.SetEqualizer(entry, uid, next, false);
     }
 
     /// <summary>Open one of the chip editors at this strip's top.</summary>

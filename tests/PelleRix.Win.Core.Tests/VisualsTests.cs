@@ -43,7 +43,8 @@ public class VisualsTests : IDisposable
         var before = state.Rocks.Select(r => (r.X, r.Y)).ToList();
         state.Step(1 / 60.0, 33, false, 0.5, 0.8, 1.0);
 
-        Assert.InRange(state.Rocks.Count, 1, SpaceRocksState.Limit(1.0));
+        // Count 1 keeps up to 8 rocks.
+        Assert.InRange(state.Rocks.Count, 1, 8);
         Assert.True(shotsSeen > 0);
         Assert.NotEqual(before[0], (state.Rocks[0].X, state.Rocks[0].Y));
     }

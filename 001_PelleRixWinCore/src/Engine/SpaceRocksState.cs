@@ -24,7 +24,7 @@ public sealed class SpaceRocksState
     /// Count 1 keeps up to 8 rocks in view. At most one rock comes in per step, more often when
     /// loud, so the view fills over a few seconds.
     /// </summary>
-    public static int Limit(double count) => 4 + (int)(count * 4);
+    private static int Limit(double count) => 4 + (int)(count * 4);
 
     public void Step(double dt, int bands, bool beatFired, double mids, double loud, double count)
     {

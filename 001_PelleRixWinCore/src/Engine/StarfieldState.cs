@@ -1,7 +1,7 @@
 namespace PelleRix.Win.Core.Engine;
 
 /// <summary>
-/// One star. X and Y are across and up in -1..1, Z its depth from 1 (the far plane) down toward
+/// One star. X and Y are across and down in -1..1, Z its depth from 1 (the far plane) down toward
 /// the eye. This is a mutable value type, like <see cref="OceanFoam"/>: update elements through
 /// the array or by ref.
 /// </summary>

@@ -29,16 +29,13 @@ public sealed class EqualizerSetting
     /// <summary>Clamped to ±12 dB and kept to hundredths, so 1.23 keeps both its decimals.</summary>
     public static float Snap(float dB) => ControlScale.Snap(dB, 0.01f, RangeDB);
 
-    /// <summary>
-    /// Exactly 25 gains, every value snapped. The preset name is left off: callers that keep it
-    /// put it back.
-    /// </summary>
+    /// <summary>Exactly 25 gains, every value snapped; the preset name is kept.</summary>
     public EqualizerSetting Normalized()
     {
         var gains = new float[BandCount];
         var stored = GainsDB ?? [];
         for (var i = 0; i < gains.Length && i < stored.Length; i++) gains[i] = Snap(stored[i]);
-        return new EqualizerSetting { Enabled = Enabled, PreampDB = Snap(PreampDB), BassDB = Snap(BassDB), GainsDB = gains };
+        return new EqualizerSetting { Enabled = Enabled, PreampDB = Snap(PreampDB), BassDB = Snap(BassDB), GainsDB = gains, PresetName = PresetName };
     }
 
     /// <summary>Deep copy: the gains array is the copy's own.</summary>
