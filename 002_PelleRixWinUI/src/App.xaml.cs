@@ -81,6 +81,13 @@ public partial class App : Application
         SystemEvents.PowerModeChanged += OnPowerModeChanged;
         _licenceTimer.Tick += async (_, _) => await licence.TickAsync(CancellationToken.None);
         _licenceTimer.Start();
+        // The licence window opens when the lock falls during a run, as it does at launch.
+        var wasUnlocked = licence.State.Unlocked;
+        licence.Changed += () =>
+        {
+            if (wasUnlocked && !licence.State.Unlocked) _main.Open(() => new LicenseWindow(licence));
+            wasUnlocked = licence.State.Unlocked;
+        };
 
         if (_model.LaunchSound) LaunchStrumPlayer.Play(Log);
         if (_model.LaunchLogo) new SplashWindow(Log).Run(LogoHold, ShowConsole);
@@ -95,7 +102,7 @@ public partial class App : Application
         // Nothing tells a launch at login apart, so every launch counts as opened by hand.
         if (_model.ShouldShowSetupGuide(false)) _main.ShowSetupGuide();
         if (_model.VisualsOn) OpenVisuals();
-        if (!_model.Licence.State.Unlocked) new LicenseWindow(_model.Licence) { Owner = _main }.Show();
+        if (!_model.Licence.State.Unlocked) _main.Open(() => new LicenseWindow(_model.Licence));
         // The run's first tick: the trial registration is remembered only in memory.
         _ = _model.Licence.TickAsync(CancellationToken.None);
     }

@@ -64,7 +64,7 @@ public partial class MainWindow : Window
     public void ShowSetupGuide() => Open(() => new SetupGuideWindow(Model));
 
     /// <summary>Shows the one window of this kind, owned by the console; an open one is brought forward.</summary>
-    void Open<T>(Func<T> make) where T : Window
+    internal void Open<T>(Func<T> make) where T : Window
     {
         if (_open.TryGetValue(typeof(T), out var shown))
         {
