@@ -143,14 +143,14 @@ public class CoreJobsTests : IDisposable
     [Fact]
     public void AppIdentitiesAndSetUpPlanning()
     {
-        var app = AppIdentities.FromPath(@"C:\Apps\Player.EXE", _ => null, _ => "Music Player");
+        var app = AppIdentities.FromPath(@"C:\Apps\Player.EXE", _ => null!, _ => "Music Player");
         Assert.Equal(AppDropFailure.None, app.Failure);
         Assert.Equal("player.exe", app.App.Key);
         Assert.Equal("Music Player", app.App.Name);
         var shortcut = AppIdentities.FromPath(@"C:\Links\Tunes.lnk", _ => @"C:\Apps\tunes.exe", _ => throw new IOException());
         Assert.Equal("Tunes", shortcut.App.Name);
-        Assert.Equal(AppDropFailure.NotAnApp, AppIdentities.FromPath(@"C:\notes.txt", _ => null, _ => null).Failure);
-        Assert.Equal(AppDropFailure.Protected, AppIdentities.FromPath(@"C:\Windows\explorer.exe", _ => null, _ => null).Failure);
+        Assert.Equal(AppDropFailure.NotAnApp, AppIdentities.FromPath(@"C:\notes.txt", _ => null!, _ => null!).Failure);
+        Assert.Equal(AppDropFailure.Protected, AppIdentities.FromPath(@"C:\Windows\explorer.exe", _ => null!, _ => null!).Failure);
 
         Assert.Equal((SetUpAction.Create, "default"), SetUpPlanner.Plan(false, "", "default", "first"));
         Assert.Equal((SetUpAction.AddOutput, "target"), SetUpPlanner.Plan(true, "target", "default", "first"));

@@ -10,7 +10,7 @@ public class HotKeyRulesTests
     // The registrar hands a chord's modifiers and key to RegisterHotKey as they are, so the
     // expected chords are written in Win32 numbers.
     [Fact]
-    public void Saved_settings_give_the_registrar_win32_chords_and_pause_keeps_ctrl_alt_shift_p()
+    public void SavedSettingsGiveTheRegistrarWin32ChordsAndPauseKeepsCtrlAltShiftP()
     {
         var keys = Settings.Decode("""{ "hotKeys": { "OpenConsole": "Ctrl+Shift+F9" } }""")!.EffectiveHotKeys;
 
@@ -20,7 +20,7 @@ public class HotKeyRulesTests
     }
 
     [Fact]
-    public void Defaults_give_every_action_its_own_valid_chord()
+    public void DefaultsGiveEveryActionItsOwnValidChord()
     {
         var defaults = HotKeyRules.Defaults();
 
@@ -38,11 +38,11 @@ public class HotKeyRulesTests
     [InlineData(Ctrl | Shift, 0x7B, ChordProblem.ReservedBySystem)] // F12 with any modifiers
     [InlineData(Alt, 0x09, ChordProblem.ReservedBySystem)] // Alt+Tab
     [InlineData(Ctrl | Alt | Shift, 0x09, ChordProblem.None)] // reserved only with its exact modifiers
-    public void Validate_reports_the_problem_with_a_chord(HotKeyModifiers modifiers, int key, ChordProblem expected)
+    public void ValidateReportsTheProblemWithAChord(HotKeyModifiers modifiers, int key, ChordProblem expected)
         => Assert.Equal(expected, HotKeyRules.Validate(new KeyChord(modifiers, key)));
 
     [Fact]
-    public void Format_writes_one_fixed_order_that_parse_reads_back()
+    public void FormatWritesOneFixedOrderThatParseReadsBack()
     {
         var chord = HotKeyRules.Parse("shift + win+ctrl+alt+pgdn")!.Value;
 
@@ -55,10 +55,10 @@ public class HotKeyRulesTests
     [InlineData("Ctrl+Ctrl+A")]
     [InlineData("Ctrl++")]
     [InlineData("Ctrl+F25")]
-    public void Parse_refuses_text_that_is_not_one_chord(string text) => Assert.Null(HotKeyRules.Parse(text));
+    public void ParseRefusesTextThatIsNotOneChord(string text) => Assert.Null(HotKeyRules.Parse(text));
 
     [Fact]
-    public void Decode_keeps_defaults_for_bad_entries_and_unbinds_blank_and_clashing_ones()
+    public void DecodeKeepsDefaultsForBadEntriesAndUnbindsBlankAndClashingOnes()
     {
         var defaults = HotKeyRules.Defaults();
         var result = HotKeyRules.Decode("""
@@ -81,7 +81,7 @@ public class HotKeyRulesTests
     [Theory]
     [InlineData("[1]")]
     [InlineData("{ not json")]
-    public void Decode_of_text_that_is_no_object_is_unreadable_with_defaults(string json)
+    public void DecodeOfTextThatIsNoObjectIsUnreadableWithDefaults(string json)
     {
         var result = HotKeyRules.Decode(json);
 
