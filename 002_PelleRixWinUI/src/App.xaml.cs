@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.IO;
 using System.Windows;
-using System.Windows.Interop;
 using System.Windows.Threading;
 using Microsoft.Win32;
 using PelleRix.Win.Core.Engine;
@@ -69,8 +68,7 @@ public partial class App : Application
             args.Cancel = true;
             _main.Hide();
         };
-        // The hot keys arrive on the console's handle, which must exist while it is still hidden.
-        new WindowInteropHelper(_main).EnsureHandle();
+        // The hot keys arrive on the console's handle; the registrar makes it while it is still hidden.
         _hotKeys = new HotKeyRegistrar(_main, _model, OpenConsole, OpenPlayer);
         _icon = NewTrayIcon();
         _model.VisualsToggleRequested += on =>
