@@ -45,6 +45,7 @@ public partial class App : Application
         // Sessions a previous run silenced and never gave back (it died) are restored first.
         engine.RestoreSessions(Path.Combine(dataFolder, LedgerFile));
         var settings = Settings.Load(Settings.DefaultPath(), Log);
+        ApplyTheme(settings.File.Theme);
         var store = new CredentialStore();
         var machine = MachineId.Current(store, Log);
         // A build with no server address checks the key alone.
@@ -165,6 +166,15 @@ public partial class App : Application
         // The click that took focus from the open mixer has just hidden it; it must not reopen it.
         if (!_tray.RecentlyHidden) _tray.ShowAtCorner();
     }
+
+    /// <summary>Swaps the palette for the one the theme names: Sky, and the Porcelain an older
+    /// setting may hold, are light; anything else is Night. Windows and strips look their colours
+    /// up dynamically, so the open ones follow at once.</summary>
+    internal void ApplyTheme(string? theme)
+        => Resources.MergedDictionaries[0] = new ResourceDictionary
+        {
+            Source = new Uri($"pack://application:,,,/src/Themes/{(theme is "Sky" or "Porcelain" ? "Sky" : "Night")}.xaml")
+        };
 
     void OnPowerModeChanged(object? sender, PowerModeChangedEventArgs e)
     {

@@ -371,7 +371,7 @@ public sealed partial class ConsoleModel
         {
             case FirstOutputChange.Unchanged: return false;
             case FirstOutputChange.ClearRoute:
-                // Forgot drops the whole preference, so the app plays where Windows sends it.
+                // ClearRoute drops the whole preference, so the app plays where Windows sends it.
                 Settings.Remove(strip.Key);
                 Log($"{strip.Name} -> system default");
                 break;

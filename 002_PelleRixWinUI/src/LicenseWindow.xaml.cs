@@ -208,6 +208,7 @@ namespace PelleRix.Win.UI
                 {
                     LicenseManager.ActivateResult.Ok => Tone.Good,
                     LicenseManager.ActivateResult.Unreachable => Tone.Wait,
+                    LicenseManager.ActivateResult.Busy => Tone.Wait,
                     _ => Tone.Bad,
                 };
             }

@@ -21,8 +21,8 @@ public partial class MainWindow : Window
     const int SearchFromApps = 8;
     /// <summary>The duck depths the MORE menu offers, in dB below the clean signal.</summary>
     static readonly float[] DuckDepths = { 6, 12, 18, 24, 30 };
-    /// <summary>The console themes SetTheme stores; the light ones are Sky and Porcelain.</summary>
-    static readonly string[] Themes = { "Night", "Sky", "Porcelain" };
+    /// <summary>The console themes SetTheme stores, one per palette in Themes/.</summary>
+    static readonly string[] Themes = { "Night", "Sky" };
 
     /// <summary>The modeless windows opened from here, one of each kind at a time.</summary>
     readonly Dictionary<Type, Window> _open = new();
@@ -290,7 +290,7 @@ public partial class MainWindow : Window
         items.Add(Item("Launch logo", () => m.SetLaunchLogo(!m.LaunchLogo), m.LaunchLogo));
         var theme = Sub("Theme");
         var current = m.Settings.File.Theme ?? Themes[0];
-        foreach (var name in Themes) theme.Items.Add(Item(name, () => m.SetTheme(name), current == name));
+        foreach (var name in Themes) theme.Items.Add(Item(name, () => { m.SetTheme(name); ((App)Application.Current).ApplyTheme(name); }, current == name));
         items.Add(theme);
         items.Add(Item("Glow follows music", () => m.SetGlowFollowsMusic(!m.MusicGlow.FollowsMusic), m.MusicGlow.FollowsMusic));
         items.Add(Item("Random glow colours", () => m.SetGlowRandomColours(!m.MusicGlow.RandomColours), m.MusicGlow.RandomColours));
@@ -332,6 +332,8 @@ public partial class MainWindow : Window
             "Every app's outputs, levels, mute, balance and equalizers are kept under this name.",
             Model.SuggestedSceneName(), "Save");
         if (name == null) return;
+        if (Model.SceneNameTaken(name) && !ThemedDialog.Confirm(owner, "Replace this scene?",
+            "A scene already has this name. Saving replaces it with the console as it is now.", "Replace", true)) return;
         var outcome = Model.SaveSceneNamed(name);
         if (outcome.Refusal != null) ThemedDialog.Show(owner, "Scene not saved", outcome.Refusal);
     }

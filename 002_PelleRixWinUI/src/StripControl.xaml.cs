@@ -352,7 +352,7 @@ public partial class StripControl : UserControl
             foreach (var child in row.Children) item.Items.Add(ToMenuItem(child, chip, appKey));
             return item;
         }
-        // Style and Split rows show a check mark for their current state. The other rows are plain
+        // SetSend and SetSplit rows show a check mark for their current state. The other rows are plain
         // actions.
         if (row.Action is ChipMenuAction.SetSend or ChipMenuAction.SetSplit)
         {

@@ -50,11 +50,12 @@ public class EventLogTests
         var profile = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
         log.Append(EventLogKind.Error, $"could not read {Path.Combine(profile, "music.json")} for {Environment.UserName}");
 
-        var text = EventLog.Text(log.Filtered(EventLogKinds.All, ""), null);
+        // The drawer shows the event's own message.
+        var shown = Assert.Single(log.Entries).Message;
 
-        Assert.Contains("error: could not read", text);
-        Assert.DoesNotContain(Environment.UserName, text, StringComparison.OrdinalIgnoreCase);
-        Assert.DoesNotContain(Path.GetFileName(profile), text, StringComparison.OrdinalIgnoreCase);
+        Assert.StartsWith("could not read ", shown);
+        Assert.DoesNotContain(Environment.UserName, shown, StringComparison.OrdinalIgnoreCase);
+        Assert.DoesNotContain(Path.GetFileName(profile), shown, StringComparison.OrdinalIgnoreCase);
     }
 
     [Fact]

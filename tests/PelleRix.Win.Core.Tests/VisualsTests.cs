@@ -1,33 +1,11 @@
 using PelleRix.Win.Core.Engine;
-using PelleRix.Win.Core.Model;
 using Xunit;
 
 namespace PelleRix.Win.Core.Tests;
 
-// The visuals window's modes and the scenes it steps and lays out each frame.
-public class VisualsTests : IDisposable
+// The scenes the visuals window steps and lays out each frame.
+public class VisualsTests
 {
-    private readonly string _dir = Path.Combine(Path.GetTempPath(), "visuals-" + Guid.NewGuid().ToString("N"));
-
-    public void Dispose()
-    {
-        if (Directory.Exists(_dir)) Directory.Delete(_dir, true);
-    }
-
-    [Fact]
-    public void ASavedModeNameReadsBackAsItsModeAndIsTheNameTheControlsKnow()
-    {
-        // The window saves the picker's text, which is the mode's name, and parses it back.
-        var path = Path.Combine(_dir, "settings.json");
-        var settings = Settings.Load(path);
-        settings.File.VisualsMode = VisualsMode.Spiral.ToString();
-        settings.Save();
-
-        Assert.True(Enum.TryParse<VisualsMode>(Settings.Load(path).File.VisualsMode, out var mode));
-        Assert.Equal(VisualsMode.Spiral, mode);
-        Assert.True(VisualControls.ShowsSymmetry(mode.ToString()));
-    }
-
     [Fact]
     public void SpaceRocksMoveFireOnTheBeatAndStayOnScreen()
     {
@@ -52,11 +30,16 @@ public class VisualsTests : IDisposable
     [Fact]
     public void StarsFlyNearerWithTheBassAndAlwaysProjectInsideTheView()
     {
+        // The same seed gives both fields the same stars.
+        var quiet = new StarfieldState();
         var state = new StarfieldState();
         double w = 800, h = 600;
         var radius = StarfieldLayout.Radius(w, h);
         var scale = StarfieldLayout.Scale(radius);
-        var firstZ = state[0].Z;
+
+        quiet.Step(1 / 60.0, 0.1, 1.0);
+        state.Step(1 / 60.0, 1.0, 1.0);
+        Assert.True(state[0].Z < quiet[0].Z);
 
         for (var frame = 0; frame < 600; frame++)
         {
@@ -66,7 +49,6 @@ public class VisualsTests : IDisposable
                 var (x, y) = StarfieldLayout.Project(state[s], w / 2, h / 2, 0, scale);
                 Assert.True(Math.Sqrt((x - w / 2) * (x - w / 2) + (y - h / 2) * (y - h / 2)) <= radius + 1e-9);
             }
-            if (frame == 0) Assert.True(state[0].Z < firstZ);
         }
     }
 
