@@ -167,13 +167,17 @@ public partial class App : Application
         if (!_tray.RecentlyHidden) _tray.ShowAtCorner();
     }
 
-    /// <summary>Swaps the palette for the one the theme names: Sky, and the Porcelain an older
-    /// setting may hold, are light; anything else is Night. Windows and strips look their colours
-    /// up dynamically, so the open ones follow at once.</summary>
+    /// <summary>Whether the console theme is a light one: Sky, and the Porcelain an older setting
+    /// may hold.</summary>
+    internal static bool IsLightTheme(string? theme) => theme is "Sky" or "Porcelain";
+
+    /// <summary>Swaps the palette for the one the theme names: Sky.xaml for a light theme, else
+    /// Night.xaml. Windows and strips look their colours up dynamically, so the open ones follow
+    /// at once.</summary>
     internal void ApplyTheme(string? theme)
         => Resources.MergedDictionaries[0] = new ResourceDictionary
         {
-            Source = new Uri($"pack://application:,,,/src/Themes/{(theme is "Sky" or "Porcelain" ? "Sky" : "Night")}.xaml")
+            Source = new Uri($"pack://application:,,,/src/Themes/{(IsLightTheme(theme) ? "Sky" : "Night")}.xaml")
         };
 
     void OnPowerModeChanged(object? sender, PowerModeChangedEventArgs e)

@@ -132,7 +132,7 @@ public partial class MainWindow : Window
     {
         var state = Model.MusicGlow.State;
         if (!state.Active) { GlowLeft.Opacity = GlowRight.Opacity = 0; return; }
-        var (r, g, b) = MusicGlow.Colour(state.Hue, Model.Settings.File.Theme is "Sky" or "Porcelain");
+        var (r, g, b) = MusicGlow.Colour(state.Hue, App.IsLightTheme(Model.Settings.File.Theme));
         var fill = new SolidColorBrush(Color.FromRgb(Byte(r), Byte(g), Byte(b)));
         fill.Freeze();
         GlowLeft.Fill = GlowRight.Fill = fill;

@@ -84,7 +84,7 @@ public partial class VisualsWindow : Window
         }
         ThemePicker.ItemsSource = VisualControls.Themes.Select(VisualControls.ThemeName).ToList();
         ThemePicker.SelectedItem = VisualControls.ThemeName(VisualControls.ParseTheme(settings.VisualsTheme,
-            settings.Theme is "Sky" or "Porcelain"));
+            App.IsLightTheme(settings.Theme)));
         PerformancePicker.ItemsSource = VisualControls.Performances.Select(VisualControls.PerformanceName).ToList();
         PerformancePicker.SelectedItem = VisualControls.PerformanceName(VisualControls.ParsePerformance(settings.VisualsPerformance));
         // The saved source is only a start when nothing is chosen yet; afterwards a blank
