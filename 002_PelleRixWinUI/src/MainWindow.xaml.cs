@@ -289,7 +289,7 @@ public partial class MainWindow : Window
         items.Add(Item("Launch sound", () => m.SetLaunchSound(!m.LaunchSound), m.LaunchSound));
         items.Add(Item("Launch logo", () => m.SetLaunchLogo(!m.LaunchLogo), m.LaunchLogo));
         var theme = Sub("Theme");
-        var current = m.Settings.File.Theme ?? Themes[0];
+        var current = App.IsLightTheme(m.Settings.File.Theme) ? "Sky" : "Night";
         foreach (var name in Themes) theme.Items.Add(Item(name, () => { m.SetTheme(name); ((App)Application.Current).ApplyTheme(name); }, current == name));
         items.Add(theme);
         items.Add(Item("Glow follows music", () => m.SetGlowFollowsMusic(!m.MusicGlow.FollowsMusic), m.MusicGlow.FollowsMusic));
