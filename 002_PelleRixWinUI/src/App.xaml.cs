@@ -106,11 +106,14 @@ public partial class App : Application
         _ = _model.Licence.TickAsync(CancellationToken.None);
     }
 
-    void OpenConsole()
+    void OpenConsole() => BringForward(_main);
+
+    /// <summary>Shows the window, restored if minimised, and gives it the focus.</summary>
+    internal static void BringForward(Window window)
     {
-        _main.Show();
-        if (_main.WindowState == WindowState.Minimized) _main.WindowState = WindowState.Normal;
-        _main.Activate();
+        window.Show();
+        if (window.WindowState == WindowState.Minimized) window.WindowState = WindowState.Normal;
+        window.Activate();
     }
 
     /// <summary>Opens the one player window, or brings it forward.</summary>
@@ -121,9 +124,7 @@ public partial class App : Application
             _player = new PlayerWindow(_model);
             _player.Closed += (_, _) => _player = null;
         }
-        _player.Show();
-        if (_player.WindowState == WindowState.Minimized) _player.WindowState = WindowState.Normal;
-        _player.Activate();
+        BringForward(_player);
     }
 
     void OpenVisuals()
@@ -138,9 +139,7 @@ public partial class App : Application
                 if (!_quitting) _model.VisualsDidClose();
             };
         }
-        _visuals.Show();
-        if (_visuals.WindowState == WindowState.Minimized) _visuals.WindowState = WindowState.Normal;
-        _visuals.Activate();
+        BringForward(_visuals);
     }
 
     Forms.NotifyIcon NewTrayIcon()

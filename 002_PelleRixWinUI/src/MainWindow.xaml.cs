@@ -68,8 +68,7 @@ public partial class MainWindow : Window
     {
         if (_open.TryGetValue(typeof(T), out var shown))
         {
-            if (shown.WindowState == WindowState.Minimized) shown.WindowState = WindowState.Normal;
-            shown.Activate();
+            App.BringForward(shown);
             return;
         }
         var window = make();
