@@ -38,11 +38,13 @@ public class CoreJobsTests : IDisposable
         Assert.True(back.EqualizerFor("out-1").IsFlat);
     }
 
-    [Fact]
-    public void UnreadableSettingsAreMovedAsideAndDefaultsLoad()
+    [Theory]
+    [InlineData("{ not json")]
+    [InlineData("{ \"version\": 1, \"version\": 2 }")]
+    public void UnreadableSettingsAreMovedAsideAndDefaultsLoad(string text)
     {
         var path = PathOf("settings.json");
-        File.WriteAllText(path, "{ not json");
+        File.WriteAllText(path, text);
         var lines = new List<string>();
         var settings = Settings.Load(path, lines.Add);
         Assert.Empty(settings.File.Routes);

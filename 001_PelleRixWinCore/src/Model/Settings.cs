@@ -100,8 +100,10 @@ public sealed class Settings
     public static SettingsFile Decode(string text, Action<string> log = null)
     {
         JsonNode node;
-        try { node = JsonNode.Parse(text); }
-        catch (JsonException ex) { log?.Invoke($"settings: not JSON: {ex.Message}"); return null; }
+        // Count builds the top-level object now, so a doubled top-level key is refused here
+        // rather than on the first property read below.
+        try { node = JsonNode.Parse(text); _ = (node as JsonObject)?.Count; }
+        catch (Exception ex) when (ex is JsonException or ArgumentException) { log?.Invoke($"settings: not JSON: {ex.Message}"); return null; }
         // Valid JSON that is not an object, such as an array, a number or the literal null, is not
         // a settings file either.
         if (node is not JsonObject root) return null;
