@@ -75,6 +75,8 @@ public class CoreJobsTests : IDisposable
         Assert.Equal(["Night"], settings.File.Scenes.Select(s => s.Name));
         Assert.True(SceneEditor.Import(settings, shared, _ => false, null).Ok);
         Assert.Contains(settings.File.Scenes, s => s.Name == "Morning");
+        File.WriteAllText(shared, "{ \"scenes\": [], \"scenes\": [] }");
+        Assert.False(SceneEditor.Import(settings, shared, _ => false, null).Ok);
     }
 
     [Fact]

@@ -59,8 +59,10 @@ public static class SceneFile
     public static (List<ConsoleScene> Scenes, int Unreadable)? Decode(string text)
     {
         JsonNode? root;
-        // Only malformed JSON is caught here; it means "not scenes" rather than an error.
-        try { root = JsonNode.Parse(text); } catch (JsonException) { return null; }
+        // Malformed JSON, or a top-level key given twice (refused once Count builds the object),
+        // means "not scenes" rather than an error.
+        try { root = JsonNode.Parse(text); _ = (root as JsonObject)?.Count; }
+        catch (Exception ex) when (ex is JsonException or ArgumentException) { return null; }
         JsonNode? listNode = root switch
         {
             JsonArray a => a,
