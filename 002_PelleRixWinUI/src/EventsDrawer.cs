@@ -407,21 +407,21 @@ namespace PelleRix.Win.UI
             }
 
             var source = PresentationSource.FromVisual(_owner);
-            var ownerTransform = source?.CompositionTarget;
-            if (ownerTransform == null)
+            var target = source?.CompositionTarget;
+            if (target == null)
             {
                 return;
             }
 
             // PointToScreen throws while the console is not connected to a source.
-            Matrix toDevice;
+            Matrix fromDevice;
             Point origin;
             try
             {
                 // Screen points come in device pixels; at 150% scaling a console at screen x 1500
                 // sits at 1000 in WPF units.
-                toDevice = ownerTransform.TransformFromDevice;
-                origin = toDevice.Transform(_owner.PointToScreen(new Point(0, 0)));
+                fromDevice = target.TransformFromDevice;
+                origin = fromDevice.Transform(_owner.PointToScreen(new Point(0, 0)));
             }
             catch (InvalidOperationException)
             {

@@ -105,13 +105,13 @@ internal static class OutputChipEditors
         panel.Children.Add(Note(anchor, $"Only this speaker. Same on All Speakers sets every speaker of {appName}."));
 
         var (popup, well) = NewPopup(anchor, title, BassWidth, panel);
-        var thisKey = KeyButton(anchor, "Same on All Speakers", $"Same bass on all of {appName}'s speakers");
+        var allKey = KeyButton(anchor, "Same on All Speakers", $"Same bass on all of {appName}'s speakers");
         // Sends the snapped slider value at the moment of the click, not startDB.
-        thisKey.Click += (_, _) => setAllSpeakers(current());
+        allKey.Click += (_, _) => setAllSpeakers(current());
         var done = KeyButton(anchor, "Done", "Done, close " + title);
         done.IsDefault = true;
         done.Click += (_, _) => popup.IsOpen = false;
-        panel.Children.Add(BottomRow(thisKey, done));
+        panel.Children.Add(BottomRow(allKey, done));
         well.PreviewKeyDown += (_, e) =>
         {
             if (e.Key == Key.Escape)
@@ -168,7 +168,7 @@ internal static class OutputChipEditors
             ms = OutputChipMenu.ParseDelay(box.Text, ms);
             shown();
         }
-        void apply2()
+        void applyIfChanged()
         {
             // Skips repeat calls. Done applies, and then Closed fires, so without this check the
             // same value would be sent twice.
@@ -220,7 +220,7 @@ internal static class OutputChipEditors
         done.Click += (_, _) =>
         {
             absorb();
-            apply2();
+            applyIfChanged();
             popup.IsOpen = false;
         };
         panel.Children.Add(BottomRow(clear, done));
@@ -239,14 +239,14 @@ internal static class OutputChipEditors
             else if (e.Key == Key.Enter && typing)
             {
                 absorb();
-                apply2();
+                applyIfChanged();
                 box.SelectAll();
                 e.Handled = true;
             }
             else if (e.Key == Key.Enter && !(e.OriginalSource is ButtonBase))
             {
                 absorb();
-                apply2();
+                applyIfChanged();
                 popup.IsOpen = false;
                 e.Handled = true;
             }
@@ -258,7 +258,7 @@ internal static class OutputChipEditors
             }
         };
         // Closing by any route applies the last value taken from the box or the steppers.
-        popup.Closed += (_, _) => apply2();
+        popup.Closed += (_, _) => applyIfChanged();
         Open(popup, box);
         return popup;
     }

@@ -63,13 +63,13 @@ public partial class PermissionBanner : System.Windows.Controls.UserControl
         string text = PermissionNotice.BannerText(_model.DeniedStripCount, _model.FirstDeniedName);
         // Read before Visibility is changed, so the banner is announced only when it goes from
         // hidden to shown, not on every tick.
-        bool showing = Visibility != Visibility.Visible;
+        bool appearing = Visibility != Visibility.Visible;
         if (text != _shownText)
         {
             _shownText = text;
             NoticeText.Text = text;
         }
-        if (showing)
+        if (appearing)
         {
             Visibility = Visibility.Visible;
             Announce(NoticeText);

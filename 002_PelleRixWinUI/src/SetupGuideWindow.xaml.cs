@@ -170,12 +170,12 @@ public partial class SetupGuideWindow : Window
 
     private void CheckPermission(bool render = true)
     {
-        PermissionState before = _model.CheckPermission();
+        PermissionState current = _model.CheckPermission();
         // Read before overwriting, so the retry and the announcement fire only on a change from
         // not granted to granted.
         bool wasGranted = _permission.IsGranted;
-        _permission = before;
-        if (before.IsGranted && !wasGranted)
+        _permission = current;
+        if (current.IsGranted && !wasGranted)
         {
             _announceGrant = true;
             // §1.3: first successful check is the one place auto capture is allowed —

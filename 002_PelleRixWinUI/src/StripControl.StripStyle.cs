@@ -135,7 +135,7 @@ public partial class StripControl
             string tip = StripStyleText.ColourKeyTip(entry.Name, style.Colour);
             colourKey.ToolTip = tip;
             AutomationProperties.SetName(colourKey, "Strip colour for " + entry.Name);
-            AutomationProperties.SetItemStatus(colourKey, style.Colour is { } legacyStyle ? StripColours.Name(legacyStyle) : "None");
+            AutomationProperties.SetItemStatus(colourKey, style.Colour is { } colour ? StripColours.Name(colour) : "None");
             AutomationProperties.SetHelpText(colourKey, tip);
         }
         if (FindName("LinkKey") is Button linkKey)

@@ -405,7 +405,7 @@ public partial class StripControl : UserControl
             {
                 // The second callback applies the value to every chip of the strip,
                 // the system default included.
-                foreach (var out2 in entry.Outputs.ToList()) SetBassOn(entry, out2.Uid, dB);
+                foreach (var output in entry.Outputs.ToList()) SetBassOn(entry, output.Uid, dB);
             });
         ShowEditor(popup);
     }

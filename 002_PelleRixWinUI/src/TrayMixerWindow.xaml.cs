@@ -46,7 +46,7 @@ namespace PelleRix.Win.UI
         /// The routing state the footer last drew; OnModelChanged compares against it to skip
         /// needless footer passes.
         /// </summary>
-        private (bool Paths, bool Paused) _shownRouting;
+        private (bool Locked, bool Paused) _shownRouting;
 
         // The player binding — non-null while the player button shows.
         public Action OpenPlayer { get; set; }
@@ -200,9 +200,9 @@ namespace PelleRix.Win.UI
                 return;
             // Only a flip of the routing state touches the key row; every other status
             // write leaves it alone.
-            bool paths = _model.Routes.IsLocked;
+            bool locked = _model.Routes.IsLocked;
             bool paused = _model.Routes.IsPaused;
-            if (paths != _shownRouting.Paths || paused != _shownRouting.Paused)
+            if (locked != _shownRouting.Locked || paused != _shownRouting.Paused)
                 QueueFooter();
         }
 
@@ -525,10 +525,10 @@ namespace PelleRix.Win.UI
         // a path is denied), player, visuals, scenes, OPEN CONSOLE.
         private void UpdateFooter()
         {
-            bool paths = _model.Routes.IsLocked;
+            bool locked = _model.Routes.IsLocked;
             bool paused = _model.Routes.IsPaused;
-            _shownRouting = (paths, paused);
-            HeaderText.Text = TrayMixerLogic.Heading(paths, paused);
+            _shownRouting = (locked, paused);
+            HeaderText.Text = TrayMixerLogic.Heading(locked, paused);
             // Lists only strips that have rows in this window.
             var denied = _rows.Where(r => r.Entry.IsDenied).Select(r => r.Entry.Name).ToList();
             FixRow.Visibility = denied.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
@@ -539,8 +539,8 @@ namespace PelleRix.Win.UI
             PauseKey.Content = pauseTitle;
             PauseKey.IsChecked = paused;
             // PAUSE can't be pressed while routing is locked; its tooltip still shows.
-            PauseKey.IsEnabled = !paths;
-            PauseKey.ToolTip = TrayMixerLogic.PauseHelp(paths, Shortcut(HotKeyAction.TogglePause));
+            PauseKey.IsEnabled = !locked;
+            PauseKey.ToolTip = TrayMixerLogic.PauseHelp(locked, Shortcut(HotKeyAction.TogglePause));
             ToolTipService.SetShowOnDisabled(PauseKey, true);
             AutomationProperties.SetName(PauseKey, pauseTitle);
             // OpenPlayer is read only here, so assigning it takes effect on the next footer pass.
@@ -560,7 +560,7 @@ namespace PelleRix.Win.UI
             // The picker buttons track routing lock every pass, not only on a strip
             // rebuild.
             foreach (var r in _rows)
-                r.Picker.IsEnabled = !paths;
+                r.Picker.IsEnabled = !locked;
         }
 
         private void Fix_Click(object sender, RoutedEventArgs e)

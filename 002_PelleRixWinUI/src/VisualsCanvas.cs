@@ -956,16 +956,16 @@ public sealed class VisualsCanvas : FrameworkElement
         for (int band = 0; band < n; band++)
         {
             var g = new StreamGeometry();
-            var every = false;
+            var drawn = false;
             using (var ctx = g.Open())
             {
-                for (int band01 = 0; band01 < 2; band01++)
+                for (int family = 0; family < 2; family++)
                 {
                     // Both ring sets go into the same band geometry, each around its own centre.
-                    var (cxSet, cySet) = band01 == 0 ? (ca, cb) : (cc, cd);
+                    var (cxSet, cySet) = family == 0 ? (ca, cb) : (cc, cd);
                     for (int r = 1; r <= rings; r++)
                     {
-                        if (PsychedelicLayout.RingBand(r, rings, band01, n) != band)
+                        if (PsychedelicLayout.RingBand(r, rings, family, n) != band)
                         {
                             continue;
                         }
@@ -977,14 +977,14 @@ public sealed class VisualsCanvas : FrameworkElement
                         {
                             continue;
                         }
-                        every = true;
+                        drawn = true;
 
                         // Each ring is its own closed, unfilled figure.
                         Circle(ctx, cxSet, cySet, rr, false);
                     }
                 }
             }
-            if (!every)
+            if (!drawn)
             {
                 continue;
             }
@@ -1312,7 +1312,7 @@ public sealed class VisualsCanvas : FrameworkElement
         // the lightning sheet: a white radial glow above the ground, fading outward.
         if (ForestLayout.SheetShows(_forest.Sheet))
         {
-            var sheetY = new Point(_forest.SheetX * w, ForestLayout.SheetY(h));
+            var sheetCentre = new Point(_forest.SheetX * w, ForestLayout.SheetY(h));
             double sheetR = ForestLayout.SheetReach(radius);
             // The core alpha is clamped to 0..1 before the byte cast. The gradient fades out to
             // fully transparent white.
@@ -1321,8 +1321,8 @@ public sealed class VisualsCanvas : FrameworkElement
             var sheet = new RadialGradientBrush(core, fade)
             {
                 MappingMode = BrushMappingMode.Absolute,
-                Center = sheetY,
-                GradientOrigin = sheetY,
+                Center = sheetCentre,
+                GradientOrigin = sheetCentre,
                 RadiusX = sheetR,
                 RadiusY = sheetR,
             };

@@ -57,9 +57,9 @@ public sealed class DuckSettings(bool enabled = false, IEnumerable<string>? trig
         {
             var strings = new List<string>();
             var allStrings = true;
-            foreach (var node2 in arr)
+            foreach (var item in arr)
             {
-                if (node2 is JsonValue v && v.TryGetValue(out string? s) && s is not null) strings.Add(s);
+                if (item is JsonValue v && v.TryGetValue(out string? s) && s is not null) strings.Add(s);
                 else { allStrings = false; break; }
             }
             if (allStrings) triggers = strings;

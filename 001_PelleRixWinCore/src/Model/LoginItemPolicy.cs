@@ -19,16 +19,16 @@ namespace PelleRix.Win.Core.Model
         public static bool IsOurs(string? value, string exePath)
         {
             if (string.IsNullOrWhiteSpace(value)) return false;
-            string value2 = value.Trim();
+            string trimmed = value.Trim();
             string path;
             // A quoted value takes the text between the quotes, or the rest if unclosed. An
             // unquoted value takes only the text before the first space.
-            if (value2.StartsWith('"'))
+            if (trimmed.StartsWith('"'))
             {
-                int close = value2.IndexOf('"', 1);
-                path = close > 0 ? value2.Substring(1, close - 1) : value2.Substring(1);
+                int close = trimmed.IndexOf('"', 1);
+                path = close > 0 ? trimmed.Substring(1, close - 1) : trimmed.Substring(1);
             }
-            else path = value2.Split(' ')[0];
+            else path = trimmed.Split(' ')[0];
             // Full paths are compared, so relative or ".." forms still match. A malformed path
             // counts as not ours rather than throwing.
             try { return string.Equals(Path.GetFullPath(path), Path.GetFullPath(exePath.Trim().Trim('"')), StringComparison.OrdinalIgnoreCase); }

@@ -71,10 +71,10 @@ public static class SettingsExtras
                 foreach (var kv in strips)
                 {
                     if (kv.Key.Length == 0) continue;
-                    var syle = StripStyle.Decode(kv.Value);
+                    var style = StripStyle.Decode(kv.Value);
                     // Keys are lower-cased, so "Foo" and "foo" collapse into one entry and the
                     // later one in the document wins.
-                    if (syle is not null && !syle.IsPlain) file.Strips[kv.Key.ToLowerInvariant()] = syle;
+                    if (style is not null && !style.IsPlain) file.Strips[kv.Key.ToLowerInvariant()] = style;
                 }
             }
 

@@ -93,7 +93,7 @@ public sealed class UndoRecorder
             // A newly added app has no before row, so restoring the before slice removes it. An
             // app dropped from the console has no after row, so redo removes it again.
             if (_baseRoutes.TryGetValue(key, out var was)) before[key] = was;
-            if (currentRoutes.TryGetValue(key, out var now2)) after[key] = now2;
+            if (currentRoutes.TryGetValue(key, out var afterRoute)) after[key] = afterRoute;
         }
         // The hidden set is carried only when it changed. A null set leaves the live hidden list
         // alone on restore.
