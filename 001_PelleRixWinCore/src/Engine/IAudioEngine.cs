@@ -86,8 +86,8 @@ public interface IAudioEngine : IDisposable
     }
 
     /// <summary>
-    /// Creates a route with its processing options. Delay and clock sync are added in Phase 2 (the
-    /// delay ring, #8) and Phase 3 (drift-compensated resampling, #9); with both off this is exactly
+    /// Creates a route with its processing options. Delay (the delay ring) and clock sync
+    /// (drift-compensated resampling) are optional; with both off this is exactly
     /// <see cref="CreateRoute(uint,string,SilenceMode,float,float,bool,EqualizerSetting,out uint)"/>,
     /// and on an engine without the capability the options are silently ignored — no delay is not an
     /// error.
