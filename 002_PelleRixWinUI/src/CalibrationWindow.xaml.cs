@@ -214,8 +214,7 @@ public partial class CalibrationWindow : Window
     {
         if (!_session.CanApply) return;
         _error = null;
-        string? error = _model.ApplyCalibration(_session.Delays, _session.Names);
-        _session.MarkApplied(error);
+        _session.MarkApplied(_model.ApplyCalibration(_session.Delays, _session.Names));
     }
 
     private void Close_Click(object sender, RoutedEventArgs e)

@@ -90,7 +90,7 @@ public sealed partial class ConsoleModel
     public bool DeleteSceneById(Guid id) { var r = DeleteScene(id); if (r) ScenesChanged?.Invoke(); return r; }
     public bool RenameSceneById(Guid id, string name) { var r = RenameScene(id, name); if (r) ScenesChanged?.Invoke(); return r; }
     public bool MoveSceneById(Guid id, int delta) { var r = MoveScene(id, delta); if (r) ScenesChanged?.Invoke(); return r; }
-    public bool RecallSceneById(Guid id) { var r = RecallScene(id); return r.HasValue; }
+    public bool RecallSceneById(Guid id) => RecallScene(id).HasValue;
 
     // --- Export/import of the scene list ---
     public SceneFileOutcome ExportScenes(string path) => SceneEditor.Export(path, Settings.File.Scenes, Settings.Path, Log);

@@ -304,8 +304,7 @@ public partial class EqualizerWindow : Window
     /// <summary>The name the preset selector shows for the current curve; a flat curve reads as Flat.</summary>
     private string? ShownPresetName()
     {
-        string? name = _setting.PresetName ?? (_setting.IsFlat ? "Flat" : null);
-        return name;
+        return _setting.PresetName ?? (_setting.IsFlat ? "Flat" : null);
     }
 
     /// <summary>A short description of a curve, for the compare keys' tooltips.</summary>
@@ -986,8 +985,7 @@ public partial class EqualizerWindow : Window
         }
         _curve.Points = pts;
         // The fill closes back along the zero line, shading between the curve and 0 dB.
-        var fill = new PointCollection(pts) { new(w - PlotR, yZero), new(PlotL, yZero) };
-        _fill.Points = fill;
+        _fill.Points = new PointCollection(pts) { new(w - PlotR, yZero), new(PlotL, yZero) };
 
         // Announce a summary of the curve, not per-pixel motion.
         CurveCanvas.SetValue(AutomationProperties.HelpTextProperty,

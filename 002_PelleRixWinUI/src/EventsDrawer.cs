@@ -216,7 +216,7 @@ namespace PelleRix.Win.UI
             // Cleared inside the callback before Reload, so an event arriving during or after that
             // Reload queues a fresh pass rather than being dropped.
             _reloadQueued = true;
-            Dispatcher.BeginInvoke(DispatcherPriority.Background, (Action)(() =>
+            Dispatcher.BeginInvoke(DispatcherPriority.Background, () =>
             {
                 _reloadQueued = false;
                 // A pass queued before closing can still run; without this check it would refill
@@ -225,7 +225,7 @@ namespace PelleRix.Win.UI
                 {
                     Reload();
                 }
-            }));
+            });
         }
 
         private void Reload()
@@ -382,14 +382,14 @@ namespace PelleRix.Win.UI
             _repositionQueued = true;
             // Loaded priority runs after layout, so ActualWidth and ActualHeight already reflect a
             // resize. A drag's many moves become one reposition.
-            Dispatcher.BeginInvoke(DispatcherPriority.Loaded, (Action)(() =>
+            Dispatcher.BeginInvoke(DispatcherPriority.Loaded, () =>
             {
                 _repositionQueued = false;
                 if (!_closed)
                 {
                     Reposition();
                 }
-            }));
+            });
         }
 
         /// <summary>

@@ -402,14 +402,13 @@ public partial class ScenesWindow : Window
         _roles[delete] = new FocusTarget(id, index, Role.Delete);
         if (nameBox is not null) _roles[nameBox] = new FocusTarget(id, index, Role.NameBox);
 
-        var box2 = new Border
+        RowsPanel.Children.Add(new Border
         {
             Style = (Style)FindResource("Well"),
             Padding = new Thickness(10, 8, 10, 8),
             Margin = new Thickness(0, 0, 0, 6),
             Child = grid,
-        };
-        RowsPanel.Children.Add(box2);
+        });
     }
 
     // ---- Actions ----

@@ -345,7 +345,7 @@ namespace PelleRix.Win.UI
             {
                 return GetWindowLongW(hwnd, GwlExStyle);
             }
-            return ((IntPtr)GetWindowLongPtrW(hwnd, GwlExStyle)).ToInt64();
+            return GetWindowLongPtrW(hwnd, GwlExStyle).ToInt64();
         }
 
         private static void SetExStyle(nint hwnd, long style)

@@ -671,8 +671,7 @@ namespace PelleRix.Win.UI
             }
             // For example, 1 gives "1 app" and 3 gives "3 apps".
             int assigned = scene.Routes.Count;
-            string banner = "Scene saved";
-            ThemedDialog.Show(null, banner,
+            ThemedDialog.Show(null, "Scene saved",
                 $"Saved \"{scene.Name}\" with {assigned} app"
                 + $"{(assigned == 1 ? "" : "s")}. Recall it from the tray's Scenes menu "
                 + "or MORE > Scenes.");

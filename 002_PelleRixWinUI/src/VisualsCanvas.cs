@@ -947,10 +947,8 @@ public sealed class VisualsCanvas : FrameworkElement
 
         int rings = PsychedelicLayout.RingCount(detail);
 
-        var (moA, moB) = PsychedelicLayout.RingCentre(0, midX, midY, radius, t, sound.Bass);
-        double ca = moA, cb = moB;
-        var (moC, moD) = PsychedelicLayout.RingCentre(1, midX, midY, radius, t, sound.Bass);
-        double cc = moC, cd = moD;
+        var (ca, cb) = PsychedelicLayout.RingCentre(0, midX, midY, radius, t, sound.Bass);
+        var (cc, cd) = PsychedelicLayout.RingCentre(1, midX, midY, radius, t, sound.Bass);
 
         // one stroked geometry per band holding every ring of both sets that falls on it
         for (int band = 0; band < n; band++)

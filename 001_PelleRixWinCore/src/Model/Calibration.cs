@@ -371,8 +371,7 @@ public static class SpeakerCalibration
             var comparison = DelayOf(a).CompareTo(DelayOf(b));
             return comparison != 0 ? comparison : string.CompareOrdinal(Name(a), Name(b));
         });
-        var parts = keys.Select(k => $"{Name(k)} {DelayOf(k)} ms");
-        return $"Calibrated: {string.Join(", ", parts)}";
+        return $"Calibrated: {string.Join(", ", keys.Select(k => $"{Name(k)} {DelayOf(k)} ms"))}";
     }
 
     /// Speaker hold-back amounts by attachment uid (decoded from a `speaker_delays` object).

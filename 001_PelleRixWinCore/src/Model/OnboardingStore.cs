@@ -30,8 +30,7 @@ public static class OnboardingStore
     public static string Encode(int version)
     {
         // Negative versions are stored as 0, e.g. -3 becomes 0.
-        var o = new JsonObject { ["onboardingCompletedVersion"] = Math.Max(0, version) };
-        return o.ToJsonString(Indented);
+        return new JsonObject { ["onboardingCompletedVersion"] = Math.Max(0, version) }.ToJsonString(Indented);
     }
 
     /// <summary>Missing, unreadable, or wrong-shaped → 0, the safe default. Read errors are

@@ -48,8 +48,7 @@ public sealed class Settings
     {
         // LoadFile returns null for a missing, unreadable or non-settings file, and each of those
         // starts from defaults.
-        var file = LoadFile(path, log) ?? new SettingsFile();
-        return new Settings(path, file);
+        return new Settings(path, LoadFile(path, log) ?? new SettingsFile());
     }
 
     /// <summary>Shared by the expert window and the daemon, so Save rewrites the whole file without losing the other's keys (CLI.md §2).</summary>
@@ -239,8 +238,7 @@ public sealed class Settings
                 {
                     // Each output is filtered on its own. One that keeps no field stays as an
                     // empty object and is removed later in Decode for its missing uid.
-                    var output = ReadableFields<RouteOutput>(o, log);
-                    kept.Add(output);
+                    kept.Add(ReadableFields<RouteOutput>(o, log));
                 }
             copy["extraOutputs"] = kept;
         }
