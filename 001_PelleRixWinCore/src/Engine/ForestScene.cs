@@ -35,7 +35,7 @@ public sealed class ForestScene
     public ForestScene(ulong seed = OceanForestRandom.EngineSeed) { _random = new(seed); }
 
     public void Step(double dt, double realDt, double time, bool beatFired, double beatStrength,
-                     bool reduceMotion, int bands = 33)
+                     bool reduceMotion, int bands = VisualSound.BandCount)
     {
         // The gate runs on real time so flash spacing holds whatever dt does; bolts age with dt.
         Gate.Update(realDt, time, beatFired, reduceMotion);

@@ -8,7 +8,7 @@ public sealed class LavaState
 {
     private readonly double[] _phase;
 
-    public LavaState() : this(33) { }
+    public LavaState() : this(VisualSound.BandCount) { }
 
     public LavaState(int bands)
     {

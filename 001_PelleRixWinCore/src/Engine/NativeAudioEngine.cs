@@ -215,7 +215,7 @@ public sealed class NativeAudioEngine : IAudioEngine, IPreEqSpectrum
     {
         // Returns false before any native call when the engine is older than v4, no route is
         // targeted, or the buffer holds fewer than 25 levels.
-        if (ApiVersion < 4 || _spectrumRoute is not uint route || levels.Length < 25)
+        if (ApiVersion < 4 || _spectrumRoute is not uint route || levels.Length < NativeMethods.BandCount)
             return false;
         return NativeMethods.alloy_engine_route_read_spectrum(_handle, route, levels) == 0;
     }
@@ -227,8 +227,8 @@ public sealed class NativeAudioEngine : IAudioEngine, IPreEqSpectrum
     {
         // Exactly 33 bands (silent floor plus 32) and 128 samples are required. A wrong size
         // throws, and false is kept for a non-zero native result.
-        if (bands.Length != 33 ||
-            wave.Length != 128)
+        if (bands.Length != NativeMethods.VisualBands ||
+            wave.Length != NativeMethods.VisualWave)
             throw new ArgumentException("33 bands and 128 samples");
         return NativeMethods.alloy_engine_route_visuals(_handle, routeId, bands, wave) == 0;
     }
@@ -244,7 +244,7 @@ public sealed class NativeAudioEngine : IAudioEngine, IPreEqSpectrum
             (RouteState)status.state, (EngineResult)status.lastError, status.framesRouted,
             status.underruns, status.overruns, status.ringFill, status.captureRate,
             status.renderRate, status.ratio, status.captureIsFloat != 0,
-            status.peakIn, status.peakOut, status.bands ?? new float[25],
+            status.peakIn, status.peakOut, status.bands ?? new float[NativeMethods.BandCount],
             status.isFadedOut != 0, status.peakOutLeft, status.peakOutRight,
             status.delayFrames, status.delayTargetFrames, status.delayDrained != 0,
             status.driftCompensation == 1, status.delaySeconds, status.nominalRatio,
@@ -302,7 +302,7 @@ public sealed class NativeAudioEngine : IAudioEngine, IPreEqSpectrum
         equalizer.PreampDB = band.preampDB;
         equalizer.BassDB = band.bassDB;
         // All 25 band gains are copied back, then the preset name is recorded.
-        for (int i = 0; i < 25; i++) equalizer.GainsDB[i] = band.gainsDB[i];
+        for (int i = 0; i < NativeMethods.BandCount; i++) equalizer.GainsDB[i] = band.gainsDB[i];
         equalizer.PresetName = name;
         return true;
     }

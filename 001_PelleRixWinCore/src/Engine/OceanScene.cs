@@ -345,7 +345,7 @@ public static class VisualControls
 
     /// <summary>Hue 85 (the accent's) at 0, a full left turn at 1; inactive forces 0.</summary>
     public static double GlowTurn(bool follow, MusicGlowState glow)
-        => !follow || !glow.Active || !double.IsFinite(glow.Hue) ? 0 : (glow.Hue - 85) / 360;
+        => !follow || !glow.Active || !double.IsFinite(glow.Hue) ? 0 : (glow.Hue - MusicGlowState.GoldHue) / 360;
 }
 
 /// <summary>What the build spends per frame: shrinking a full-resolution target is the one

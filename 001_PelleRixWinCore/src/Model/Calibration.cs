@@ -60,7 +60,7 @@ public static class SpeakerCalibration
     public const int MinSpeakerDelay = 0;
     public const int MaxSpeakerDelay = 1000;
 
-    public static int ClampSpeakerDelay(int ms) => Math.Max(0, Math.Min(ms, MaxSpeakerDelay));
+    public static int ClampSpeakerDelay(int ms) => Math.Max(MinSpeakerDelay, Math.Min(ms, MaxSpeakerDelay));
 
     // ---- Signal ----
 
@@ -325,7 +325,7 @@ public static class SpeakerCalibration
             // (0.120 − 0.085) × 1000 = 35 ms.
             var value = Alignment.RoundAway((slowest - latency) * 1000);
             // Bounded before the int cast so a huge difference cannot overflow it.
-            delays[key] = ClampSpeakerDelay((int)Math.Max(0, Math.Min(value, 1000)));
+            delays[key] = ClampSpeakerDelay((int)Math.Max(MinSpeakerDelay, Math.Min(value, MaxSpeakerDelay)));
         }
         return delays;
     }

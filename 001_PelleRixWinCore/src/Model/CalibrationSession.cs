@@ -299,7 +299,7 @@ public sealed class CalibrationSession {
             return new SpeakerMeasureResult(null, SpeakerCalibrationFailure.TooFewClicks(0));
         var template = SpeakerCalibration.ClickTemplate(take.RecordingRate);
         var arrivals = SpeakerCalibration.DetectArrivals(
-            take.Recording, template, take.RecordingRate, 6);
+            take.Recording, template, take.RecordingRate, SpeakerCalibration.ClickCount);
         var emitted = SpeakerCalibration.Emitted(take.TrainOffsetSeconds);
         return SpeakerCalibration.Measure(arrivals, emitted);
     }

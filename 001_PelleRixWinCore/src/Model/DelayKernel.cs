@@ -30,7 +30,7 @@ namespace PelleRix.Win.Core.Model
         {
             // The clamp matches MaxDelayFrames, which is 1.5 s at 192000 Hz; negative requests
             // become 0.
-            int clamped = Math.Max(0, Math.Min(frames, 288000));
+            int clamped = Math.Max(0, Math.Min(frames, Alignment.MaxDelayFrames));
             Frames = clamped;
             // With zero frames there is no ring, and Process returns without touching the buffers.
             Ring = clamped > 0 ? new float[2 * clamped] : null;

@@ -20,10 +20,10 @@ public static class EqFaderInput
         var step = KeyNudge.Step(normalStep, FineStep, fine);
         // Snapping after the move keeps repeated nudges on the step grid and inside the 12 dB
         // range, even when current starts off the grid.
-        return ControlScale.Snap(current + steps * step, step, 12f);
+        return ControlScale.Snap(current + steps * step, step, EqualizerSetting.RangeDB);
     }
 
     // Null when the text is missing or not a valid gain; callers check before committing.
     public static float? Typed(string? text) =>
-        text is null ? null : ValueEntry.SignedDB(text, 12f) is { } db ? EqualizerSetting.Snap(db) : null;
+        text is null ? null : ValueEntry.SignedDB(text, EqualizerSetting.RangeDB) is { } db ? EqualizerSetting.Snap(db) : null;
 }

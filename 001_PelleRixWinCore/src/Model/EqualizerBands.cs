@@ -14,7 +14,7 @@ public static class EqualizerBands
     /// about 12.59 kHz.
     /// </summary>
     public static readonly double[] Centres =
-        Enumerable.Range(-13, 25).Select(n => 1000.0 * Math.Pow(10.0, n / 10.0)).ToArray();
+        Enumerable.Range(-13, Count).Select(n => 1000.0 * Math.Pow(10.0, n / 10.0)).ToArray();
 
     /// <summary>
     /// Must stay 25 entries in the order of Centres, since SkippedBandLabels reads both with the

@@ -169,9 +169,9 @@ public static class Loudness
 
         if (s[14] == 0)
         {
-            // 62 is 32 + WindowBlocks. Slots 16-31 are skipped so the coefficients survive.
-            for (int i = 0; i < 62; i++)
-                if (i < 16 || i >= 32) s[i] = 0;
+            // Slots 16-31 are skipped so the coefficients survive.
+            for (int i = 0; i < LoudnessKernel.Header + WindowBlocks; i++)
+                if (i < 16 || i >= LoudnessKernel.Header) s[i] = 0;
             s[13] = NoLoudness;
             s[14] = 1;
         }
@@ -244,7 +244,7 @@ public static class Loudness
     {
         // An out-of-range slot falls back to 0, so a bad index is never written.
         int slot = s[10] is >= 0 and < WindowBlocks ? (int)s[10] : 0;
-        s[32 + slot] = double.IsFinite(energy) ? energy : 0;
+        s[LoudnessKernel.Header + slot] = double.IsFinite(energy) ? energy : 0;
         if (++slot >= WindowBlocks) slot = 0;
         s[10] = slot;
         // The filled count saturates at 30. Once saturated the ring is full, and the mean does not
@@ -258,7 +258,7 @@ public static class Loudness
         if (energy <= AbsoluteGateEnergy) return;
         // Before the ring fills, slots 32..32+n-1 are exactly the written ones, because the slot
         // restarts at 0 on reset.
-        var loudness = GatedLoudness(s, 32, n);
+        var loudness = GatedLoudness(s, LoudnessKernel.Header, n);
         if (loudness is null) return;
         s[13] = loudness.Value;
         s[12] = NextGainDB(s[12], loudness.Value, target);

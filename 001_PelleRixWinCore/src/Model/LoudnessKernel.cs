@@ -36,10 +36,10 @@ namespace PelleRix.Win.Core.Model
             double rate = sampleRate > 0 ? sampleRate : 48_000;
             SampleRate = rate;
             // Blocks are 100 ms: 4800 frames at 48 kHz, 4410 at 44.1 kHz, never fewer than 1.
-            BlockFrames = Math.Max(1, (int)Math.Round(0.100 * rate, MidpointRounding.AwayFromZero));
+            BlockFrames = Math.Max(1, (int)Math.Round(Loudness.BlockSeconds * rate, MidpointRounding.AwayFromZero));
             // Slot 12 holds the gain in dB and slot 13 the measured LUFS. Slots 16-20 hold shelf
             // coefficients and 21-25 high-pass coefficients, all inside the 32-slot header.
-            State = new double[Header + 15 * 2];
+            State = new double[Header + Loudness.WindowBlocks];
             double[] shelf = Loudness.ShelfCoefficients(rate);
             double[] pass = Loudness.HighPassCoefficients(rate);
             for (int c = 0; c < 5; c++)
@@ -49,10 +49,10 @@ namespace PelleRix.Win.Core.Model
             }
             // -200 marks no measurement yet; MeasuredLUFS stays null until a larger value is
             // stored.
-            State[13] = -200;
+            State[13] = Loudness.NoLoudness;
         }
 
         public float GainDB => (float)State[12];
-        public float? MeasuredLUFS => State[13] > -200 ? (float)State[13] : null;
+        public float? MeasuredLUFS => State[13] > Loudness.NoLoudness ? (float)State[13] : null;
     }
 }

@@ -136,6 +136,6 @@ public static class OutputChipMenu
     /// </summary>
     public static int ParseDelay(string? typed, int current) =>
         long.TryParse((typed ?? "").Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var value)
-            ? (int)Math.Clamp(value, 0L, 1000L)
+            ? (int)Math.Clamp(value, SpeakerCalibration.MinSpeakerDelay, SpeakerCalibration.MaxSpeakerDelay)
             : current;
 }

@@ -79,7 +79,7 @@ public sealed class RouteManager
     /// <summary>
     /// An unset duck config is treated as disabled, with no triggers and a depth of 12.
     /// </summary>
-    public DuckSettings DuckConfig => _settings.File.Duck ?? new DuckSettings(false, null, 12f);
+    public DuckSettings DuckConfig => _settings.File.Duck ?? new DuckSettings(false, null, DuckSettings.DefaultDepthDB);
 
     /// The configured trigger changed; read it afresh rather than waiting out the hold.
     public void DuckConfigChanged()
@@ -106,8 +106,8 @@ public sealed class RouteManager
         // The first tick after a reset counts as 0.025 s. The step is capped at 0.1 s, so a long
         // gap such as 2 s between ticks moves the slew by only 0.1 s. A zero or backward clock
         // also falls back to 0.025 s.
-        double elapsed = _duckLastTick is { } last ? (now - last).TotalSeconds : 0.025;
-        double step = elapsed > 0 ? Math.Min(elapsed, 0.1) : 0.025;
+        double elapsed = _duckLastTick is { } last ? (now - last).TotalSeconds : Duck.Tick;
+        double step = elapsed > 0 ? Math.Min(elapsed, 0.1) : Duck.Tick;
         _duckLastTick = now;
         _duckSinceLook += step;
         // The small margin below 0.25 lets steps of 0.025 s that add up to 0.25 with rounding

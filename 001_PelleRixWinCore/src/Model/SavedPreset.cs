@@ -11,7 +11,7 @@ public sealed class SavedPreset
     /// <summary>The preset's identity.</summary>
     [JsonPropertyName("id")] public Guid Id { get; set; }
     [JsonPropertyName("name")] public string Name { get; set; } = "";
-    [JsonPropertyName("gainsDB")] public float[] GainsDB { get; set; } = new float[25];
+    [JsonPropertyName("gainsDB")] public float[] GainsDB { get; set; } = new float[EqualizerSetting.BandCount];
     /// <summary>Bass level the curve was saved at.</summary>
     [JsonPropertyName("bassDB")] public float BassDB { get; set; }
     /// <summary>Preamp the curve was saved at.</summary>
@@ -23,7 +23,7 @@ public sealed class SavedPreset
     {
         // There are always 25 bands. A shorter stored array leaves the rest at 0 and extra entries
         // are ignored, so 10 stored gains give bands 10–24 at 0.
-        var gains = new float[25];
+        var gains = new float[EqualizerSetting.BandCount];
         // A JSON null for gainsDB leaves GainsDB null, which is read here as empty.
         var stored = GainsDB ?? Array.Empty<float>();
         for (var index = 0; index < gains.Length && index < stored.Length; index++) gains[index] = stored[index];
@@ -65,7 +65,7 @@ public sealed class SavedPreset
         // An id that is absent or not a GUID gets a new random one on each parse.
         if (id == Guid.Empty) id = Guid.NewGuid();
 
-        var gains = new float[25];
+        var gains = new float[EqualizerSetting.BandCount];
         if (element.TryGetProperty("gainsDB", out var gainsDB)
             && gainsDB.ValueKind == JsonValueKind.Array)
         {

@@ -158,7 +158,7 @@ public static class SceneBook
         {
             // The cap counts kept routes, not inputs, so dropped entries do not use up places.
             // Once 100 are kept, the rest is never enumerated.
-            if (snapshot.Count == 100)
+            if (snapshot.Count == Settings.MaxInputs)
                 break;
             // isProtected is only asked about non-empty keys. A protected key is never added to
             // the seen set.

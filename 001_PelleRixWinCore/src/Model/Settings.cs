@@ -126,7 +126,7 @@ public sealed class Settings
         // Math.Clamp passes NaN through, so non-finite values are refused first. Finite values are
         // clamped, e.g. 10 becomes 4.0 and 0.1 becomes 0.25.
         if (root["visualsSensitivity"] is JsonValue vs && vs.TryGetValue(out double vss) && double.IsFinite(vss))
-            file.VisualsSensitivity = Math.Clamp(vss, 0.25, 4.0);
+            file.VisualsSensitivity = Math.Clamp(vss, VisualControls.SensitivityMin, VisualControls.SensitivityMax);
         if (root["visualsCycle"] is JsonValue vcy && vcy.TryGetValue(out bool vcyb)) file.VisualsCycle = vcyb;
         if (root["playerStyle"] is JsonValue ps && ps.TryGetValue(out string pss)) file.PlayerStyle = pss;
         if (root["launchSound"] is JsonValue lsd && lsd.TryGetValue(out bool lsdb)) file.LaunchSound = lsdb;
@@ -196,7 +196,7 @@ public sealed class Settings
                         // Non-finite or negative volume resets to 1, not 0, and anything above 4
                         // is capped. E.g. -0.5 gives 1 and 7 gives 4.
                         if (!float.IsFinite(one.Volume) || one.Volume < 0f) one.Volume = 1f;
-                        if (one.Volume > 4f) one.Volume = 4f;
+                        if (one.Volume > AppRoutePreference.MaxVolume) one.Volume = AppRoutePreference.MaxVolume;
 
                         // The equaliser is per app (CLI.md §2). A secondary copy that does
                         // not carry one has it herited — otherwise switching it on would

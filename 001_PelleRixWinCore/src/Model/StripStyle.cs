@@ -441,7 +441,7 @@ public static class LinkGroups
         // (-6.02), the partner lands at -12.04 dB, which is 0.25.
         float db = Decibels(baseGain) + (Decibels(leaderTo) - Decibels(leaderFrom));
         // At or below the floor the result is exactly 0. The cap is a gain of 4, about +12 dB.
-        return db <= FloorDB ? 0 : System.Math.Min(4f, System.MathF.Pow(10, db / 20));
+        return db <= FloorDB ? 0 : System.Math.Min(AppRoutePreference.MaxVolume, System.MathF.Pow(10, db / 20));
     }
 
     /// <summary>

@@ -15,7 +15,7 @@ public sealed class UndoRecorder
 {
     public ConsoleHistory History { get; }
 
-    public UndoRecorder(int limit = 200) => History = new ConsoleHistory(limit);
+    public UndoRecorder(int limit = ConsoleHistory.DefaultLimit) => History = new ConsoleHistory(limit);
 
     /// <summary>
     /// Keys are lowercased app keys. _baseText holds each row's JSON for comparison, and
