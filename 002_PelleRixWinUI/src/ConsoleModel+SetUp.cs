@@ -129,7 +129,7 @@ public sealed partial class ConsoleModel
             if (s.IsRouted)
             {
                 routed++;
-                if (s.Level > 0.001f) loud++;
+                if (s.Level > PermissionNotice.HeardLevel) loud++;
             }
         }
         var verdict = PermissionNotice.Verdict(denied, routed, loud, _permissionHeard);
@@ -175,8 +175,8 @@ public sealed partial class ConsoleModel
     public void CompleteOnboarding()
     {
         // The completed version is always 1.
-        _onboardingCompleted = 1;
-        OnboardingStore.Save(OnboardingStore.DefaultPath(), 1, Log);
+        _onboardingCompleted = Onboarding.CurrentVersion;
+        OnboardingStore.Save(OnboardingStore.DefaultPath(), Onboarding.CurrentVersion, Log);
     }
 
     /// <summary>The name of the default output device, where the test chime plays.</summary>

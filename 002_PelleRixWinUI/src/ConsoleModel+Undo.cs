@@ -34,7 +34,7 @@ public sealed partial class ConsoleModel
     public void StartUndo()
     {
         if (_undo != null) return;
-        _undo = new UndoRecorder(200);
+        _undo = new UndoRecorder(ConsoleHistory.DefaultLimit);
         // The baseline is the settings at this moment; edits made before recording began cannot be
         // undone.
         _undo.Rebaseline(Settings.File.Routes, Settings.File.UserHidden);
@@ -137,7 +137,7 @@ public sealed partial class ConsoleModel
             ok = UndoRecorder.Restore(
                 Settings.File.Routes, Settings.File.UserHidden, slice, keys,
                 k => anchors.IsProtected(k) || _apps.Any(a => a.IsProtected && string.Equals(a.Key, k, StringComparison.OrdinalIgnoreCase)),
-                100);
+                Settings.MaxInputs);
             foreach (var key in keys) Routes.ClearDenied(key);
             // Apps absent from the restored slice also lose their solo state, which is saved only
             // when any did.

@@ -383,7 +383,7 @@ public sealed partial class ConsoleModel : INotifyPropertyChanged
             }
         };
         // Not started here; UpdateDuckTimer starts it only while ducking is wanted.
-        _duckTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(0.025) };
+        _duckTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(Duck.Tick) };
         _duckTimer.Tick += (_, _) => DuckTick();
     }
 
@@ -783,7 +783,7 @@ public sealed partial class ConsoleModel : INotifyPropertyChanged
         Array.Clear(bands); Array.Clear(wave); Array.Clear(sides);
         // Scratch buffers of 33 bands and 128 wave points. The caller's bands and wave arrays must
         // be no longer than these, and sides needs at least two slots.
-        float[] b = new float[33], w = new float[128];
+        float[] b = new float[VisualSound.BandCount], w = new float[VisualSound.WaveLength];
         int n = 0;
         foreach (uint id in Routes.VisualsRoutes)
         {

@@ -37,11 +37,11 @@ public partial class EqualizerWindow : Window
 
     private readonly ConsoleModel _model;
     private readonly StripEntry _entry;
-    private readonly Slider[] _faders = new Slider[25];
-    private readonly Rectangle[] _meters = new Rectangle[25];
-    private readonly TextBlock[] _readouts = new TextBlock[25];
-    private readonly Grid[] _columns = new Grid[25];
-    private readonly string[] _spoken = new string[25];
+    private readonly Slider[] _faders = new Slider[EqualizerSetting.BandCount];
+    private readonly Rectangle[] _meters = new Rectangle[EqualizerSetting.BandCount];
+    private readonly TextBlock[] _readouts = new TextBlock[EqualizerSetting.BandCount];
+    private readonly Grid[] _columns = new Grid[EqualizerSetting.BandCount];
+    private readonly string[] _spoken = new string[EqualizerSetting.BandCount];
     private readonly AppCategory? _category;
     private string? _suggestedPreset;
 
@@ -64,9 +64,9 @@ public partial class EqualizerWindow : Window
     private readonly Polygon _fill = new() { Opacity = 0.2, StrokeThickness = 0 };
     private readonly Canvas _grid = new();
     // The overlay behind the faders: what the app sends, before the equalizer.
-    private readonly float[] _spectrumLevels = new float[25];
-    private readonly float[] _spectrumFractions = new float[25];
-    private readonly BandMeterBallistics _spectrumBallistics = new(25);
+    private readonly float[] _spectrumLevels = new float[EqualizerSetting.BandCount];
+    private readonly float[] _spectrumFractions = new float[EqualizerSetting.BandCount];
+    private readonly BandMeterBallistics _spectrumBallistics = new(EqualizerSetting.BandCount);
     private readonly Stopwatch _spectrumClock = Stopwatch.StartNew();
     private double _spectrumLast;
     private bool _spectrumDrawn;
@@ -143,7 +143,7 @@ public partial class EqualizerWindow : Window
 
     private void BuildBands()
     {
-        for (int i = 0; i < 25; i++)
+        for (int i = 0; i < EqualizerSetting.BandCount; i++)
         {
             int band = i;
             var column = new Grid { Margin = new Thickness(1, 0, 1, 0) };
@@ -172,7 +172,7 @@ public partial class EqualizerWindow : Window
             var fader = new Slider
             {
                 Orientation = Orientation.Vertical,
-                Minimum = -12, Maximum = 12,
+                Minimum = -EqualizerSetting.RangeDB, Maximum = EqualizerSetting.RangeDB,
                 TickFrequency = 0.5, IsSnapToTickEnabled = true, IsMoveToPointEnabled = true,
                 HorizontalAlignment = HorizontalAlignment.Center, Width = 22,
             };
@@ -263,7 +263,7 @@ public partial class EqualizerWindow : Window
         // Held through the preset selection too, so setting faders and sliders here applies
         // nothing.
         _binding = true;
-        for (int b = 0; b < 25; b++)
+        for (int b = 0; b < EqualizerSetting.BandCount; b++)
         {
             _faders[b].Value = _setting.GainsDB[b];
             ShowBand(b);
@@ -390,7 +390,7 @@ public partial class EqualizerWindow : Window
         if (_binding) return;
         // With the name cleared, the selector shows Flat only when the whole curve is still flat,
         // otherwise Custom.
-        _setting.PreampDB = Math.Clamp((float)e.NewValue, -12f, 12f);
+        _setting.PreampDB = Math.Clamp((float)e.NewValue, -EqualizerSetting.RangeDB, EqualizerSetting.RangeDB);
         _setting.PresetName = null;
         _binding = true;
         SelectPreset(ShownPresetName());
@@ -1005,7 +1005,7 @@ public partial class EqualizerWindow : Window
 
         // The meter host's height, at least 10 pixels, or 100 before layout gives one.
         double height = Math.Max((_meters[0].Parent as FrameworkElement)?.ActualHeight ?? 100, 10);
-        for (int i = 0; i < 25; i++)
+        for (int i = 0; i < EqualizerSetting.BandCount; i++)
         {
             // The cover hides the unlit part of the meter from the top down.
             float level = status?.Bands[i] ?? 0f;

@@ -43,8 +43,8 @@ internal static class OutputChipEditors
 
         var slider = new WPFSlider
         {
-            Minimum = -12,
-            Maximum = 12,
+            Minimum = -EqualizerSetting.RangeDB,
+            Maximum = EqualizerSetting.RangeDB,
             TickFrequency = 0.5,
             SmallChange = 0.5,
             LargeChange = 2,
@@ -182,7 +182,7 @@ internal static class OutputChipEditors
             // step. Near the bounds the result clamps: 999 + 1 gives 1000, and 1000 + 1 stays
             // 1000.
             absorb();
-            ms = Math.Clamp(ms + by, 0, 1000);
+            ms = Math.Clamp(ms + by, SpeakerCalibration.MinSpeakerDelay, SpeakerCalibration.MaxSpeakerDelay);
             shown();
         }
         var less = KeyButton(anchor, "−", $"Less delay for {speakerName}, 1 ms");

@@ -47,7 +47,7 @@ namespace PelleRix.Win.UI
       AutomationProperties.SetHelpText(this, message);
 
       // Keep in step with the "Up to 24 characters." hint in the XAML.
-      NameBox.MaxLength = 24;
+      NameBox.MaxLength = SceneBook.MaxNameLength;
       NameBox.Text = initial;
       OkButton.Content = okLabel;
 

@@ -285,7 +285,7 @@ public partial class ScenesWindow : Window
         TextBox? nameBox = null;
         if (editing)
         {
-            nameBox = new TextBox { Text = _draft, MaxLength = 24, MinWidth = 240, MinHeight = 32, HorizontalAlignment = HorizontalAlignment.Left };
+            nameBox = new TextBox { Text = _draft, MaxLength = SceneBook.MaxNameLength, MinWidth = 240, MinHeight = 32, HorizontalAlignment = HorizontalAlignment.Left };
             AutomationProperties.SetName(nameBox, "New name for " + name);
             AutomationProperties.SetHelpText(nameBox, "Enter saves the name. Escape keeps the old one.");
             // A non-null local for the handlers to capture.

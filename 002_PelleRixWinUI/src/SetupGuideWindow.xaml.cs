@@ -33,15 +33,15 @@ public partial class SetupGuideWindow : Window
         InitializeComponent();
         Title = "Set Up PelleRix";
         AutomationProperties.SetName(this, "Set Up PelleRix");
-        Width = 560;
-        MinHeight = 500;
+        Width = WindowWidth;
+        MinHeight = WindowMinHeight;
         // Never below MinHeight; with a 1040-unit work area the cap is 936.
-        MaxHeight = Math.Max(500, SystemParameters.WorkArea.Height * 0.9);
+        MaxHeight = Math.Max(WindowMinHeight, SystemParameters.WorkArea.Height * 0.9);
         // Dot i lights when (int)_step equals i, so Step values must run 0 to 3 in this order.
         _dots = new[] { Dot0, Dot1, Dot2, Dot3 };
         _recheckTimer = new DispatcherTimer
         {
-            Interval = TimeSpan.FromSeconds(2.5),
+            Interval = TimeSpan.FromSeconds(RecheckSeconds),
         };
         // The tick re-tests the condition and stops itself once re-checking is no longer wanted.
         _recheckTimer.Tick += (_, _) =>

@@ -241,7 +241,7 @@ public partial class StripControl
         };
         // All eight groups are always listed, including empty ones, each with the names already in
         // it.
-        for (int group = 1; group <= 8; group++)
+        for (int group = 1; group <= LinkGroups.Count; group++)
         {
             var others = groups.TryGetValue(group, out var otherStrips) ? otherStrips : [];
             string title = StripStyleText.LinkTitle(group, others);

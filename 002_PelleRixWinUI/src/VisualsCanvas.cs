@@ -16,7 +16,7 @@ public sealed class VisualsCanvas : FrameworkElement
     /// One colour per band, 33 bands. The per-band arrays below (levels, petals, walls, blobs,
     /// spoke tips) are sized for 33 too, so changing this length means resizing them as well.
     /// </summary>
-    private readonly Color[] _colours = new Color[33];
+    private readonly Color[] _colours = new Color[VisualSound.BandCount];
     private VisualSound? _sound;
 
     private double _clock;
@@ -39,18 +39,18 @@ public sealed class VisualsCanvas : FrameworkElement
 
     public string Shape { get; set; } = string.Empty;
 
-    public double Count { get; set; } = 1.0;
+    public double Count { get; set; } = VisualControls.DefaultCount;
 
-    public double Detail { get; set; } = 0.6;
-    public double Symmetry { get; set; } = 6.0;
-    public double Speed { get; set; } = 1.0;
-    public double Glow { get; set; } = 0.5;
+    public double Detail { get; set; } = VisualControls.DefaultDetail;
+    public double Symmetry { get; set; } = VisualControls.DefaultSymmetry;
+    public double Speed { get; set; } = VisualControls.DefaultSpeed;
+    public double Glow { get; set; } = VisualControls.DefaultGlow;
     public double Quality { get; set; } = 1.0;
     public bool Halos { get; set; } = true;
     public Color Ground { get; set; } = Color.FromRgb(7, 9, 11);
 
     /// <summary>Detail scaled by the render quality before the shape builders read it.</summary>
-    public double DetailForDrawing => VisualControls.ClampDetail(Detail) * Math.Clamp(Quality, 0.35, 1.0);
+    public double DetailForDrawing => VisualControls.ClampDetail(Detail) * Math.Clamp(Quality, VisualPerformancePlanner.MinimumQuality, 1.0);
 
     /// <summary>Width of the soft outer stroke - wider at higher Glow.</summary>
     private double HaloWidth(double width) => width * (2.0 + 6.0 * VisualControls.ClampGlow(Glow));
@@ -65,19 +65,19 @@ public sealed class VisualsCanvas : FrameworkElement
     private double FillHaloAlpha(double alpha) => alpha * (0.05 + 0.12 * VisualControls.ClampGlow(Glow));
 
     /// <summary>Scales a segment budget by the render quality, never below one.</summary>
-    private int Budget(double full) => Math.Max(1, (int)(full * Math.Clamp(Quality, 0.35, 1.0)));
+    private int Budget(double full) => Math.Max(1, (int)(full * Math.Clamp(Quality, VisualPerformancePlanner.MinimumQuality, 1.0)));
 
-    private readonly double[] _juliaLevels = new double[33];
+    private readonly double[] _juliaLevels = new double[VisualSound.BandCount];
     private readonly List<JuliaDot> _juliaDots = new List<JuliaDot>(3200);
-    private readonly double[] _psyLevels = new double[33];
+    private readonly double[] _psyLevels = new double[VisualSound.BandCount];
 
     /// <summary>This frame's end-tip x/y for every band and spoke copy, marked with dots.</summary>
-    private readonly double[] _psyEndX = new double[33 * 24];
+    private readonly double[] _psyEndX = new double[VisualSound.BandCount * PsychedelicLayout.MaxCopies];
     /// <summary>
     /// Both tip arrays are indexed band * copies + copy. DrawPsychedelic caps copies at 24, so with
     /// 33 bands the largest index is 32 * 24 + 23 = 791, the last slot.
     /// </summary>
-    private readonly double[] _psyEndY = new double[33 * 24];
+    private readonly double[] _psyEndY = new double[VisualSound.BandCount * PsychedelicLayout.MaxCopies];
 
     public VisualPalette Palette { get; set; }
 
@@ -88,16 +88,16 @@ public sealed class VisualsCanvas : FrameworkElement
     public VisualsMode Mode { get; set; }
 
     private readonly FlowersState _flowerState = new FlowersState();
-    private readonly StreamGeometry?[] _flowerPetals = new StreamGeometry?[33];
-    private readonly bool[] _flowerBandUsed = new bool[33];
-    private readonly ForestScene _forest = new ForestScene(0x2545F4914F6CDD1DUL);
-    private readonly StreamGeometry?[] _forestTrees = new StreamGeometry?[11];
-    private readonly int[] _forestTreeBands = new int[11];
+    private readonly StreamGeometry?[] _flowerPetals = new StreamGeometry?[VisualSound.BandCount];
+    private readonly bool[] _flowerBandUsed = new bool[VisualSound.BandCount];
+    private readonly ForestScene _forest = new ForestScene(OceanForestRandom.EngineSeed);
+    private readonly StreamGeometry?[] _forestTrees = new StreamGeometry?[ForestLayout.MaxTrees];
+    private readonly int[] _forestTreeBands = new int[ForestLayout.MaxTrees];
     private readonly LavaState _lavaState = new LavaState();
-    private readonly LavaBlob[] _lavaBlobs = new LavaBlob[33];
-    private readonly MazeBoard _maze = new MazeBoard(0x2545F4914F6CDD1DUL);
-    private readonly double[] _mazeLevels = new double[33];
-    private readonly StreamGeometry?[] _mazeWalls = new StreamGeometry?[33];
+    private readonly LavaBlob[] _lavaBlobs = new LavaBlob[VisualSound.BandCount];
+    private readonly MazeBoard _maze = new MazeBoard(MazeRandom.DefaultSeed);
+    private readonly double[] _mazeLevels = new double[VisualSound.BandCount];
+    private readonly StreamGeometry?[] _mazeWalls = new StreamGeometry?[VisualSound.BandCount];
     /// <summary>
     /// The -1 values make the first cache check miss. OnRender draws nothing below 20 px, so no
     /// real size is -1, and the first DrawMaze always builds the walls.
@@ -105,7 +105,7 @@ public sealed class VisualsCanvas : FrameworkElement
     private int _mazeWallBuild = -1;
     private double _mazeWallW = -1;
     private double _mazeWallH = -1;
-    private readonly OceanScene _ocean = new OceanScene(0x2545F4914F6CDD1DUL);
+    private readonly OceanScene _ocean = new OceanScene(OceanForestRandom.EngineSeed);
     private readonly SpaceRocksState _rockState = new SpaceRocksState();
     private readonly StarfieldState _starState = new StarfieldState();
     private readonly double[] _starX = new double[360];
@@ -712,13 +712,13 @@ public sealed class VisualsCanvas : FrameworkElement
         var facets = new List<Rect>?[n];
 
         // The ball has 9 rows by 22 columns of facets.
-        for (int row = 0; row < 9; row++)
+        for (int row = 0; row < DiscoLayout.Rows; row++)
         {
             double latitude = DiscoLayout.Latitude(row);
             double ring = DiscoLayout.RingRadius(ball, latitude);
             double facetY = DiscoLayout.FacetY(cy, ball, latitude);
             double halfH = DiscoLayout.FacetHalfHeight(ball);
-            for (int col = 0; col < 22; col++)
+            for (int col = 0; col < DiscoLayout.Columns; col++)
             {
                 double longitude = DiscoLayout.Longitude(col, _discoTurn);
                 double facing = DiscoLayout.Facing(longitude);
@@ -821,7 +821,7 @@ public sealed class VisualsCanvas : FrameworkElement
         var chipTops = new List<(Point A, Point B)>?[n];
 
         // Lanes 0 through 16 give 17 lines, which bound the 16 chip columns used below.
-        for (int lane = 0; lane <= 16; lane++)
+        for (int lane = 0; lane <= CircuitLayout.Lanes; lane++)
         {
             double across = CircuitLayout.Across(lane);
             var (nearX, nearY) = CircuitLayout.Project(across, 0, cx, w, h, bank, drift);
@@ -830,7 +830,7 @@ public sealed class VisualsCanvas : FrameworkElement
             (traces[band] ??= new List<(Point A, Point B)>()).Add((new Point(nearX, nearY), new Point(farX, farY)));
         }
 
-        for (int row = 0; row < 22; row++)
+        for (int row = 0; row < CircuitLayout.DepthRows; row++)
         {
             double depth = CircuitLayout.RowDepth(row, _circuitFlight);
             var (leftX, leftY) = CircuitLayout.Project(-1, depth, cx, w, h, bank, drift);
@@ -839,7 +839,7 @@ public sealed class VisualsCanvas : FrameworkElement
             (traces[rowBand] ??= new List<(Point A, Point B)>()).Add((new Point(leftX, leftY), new Point(rightX, rightY)));
 
             long rowId = CircuitLayout.RowId(row, _circuitFlight);
-            for (int col = 0; col < 16; col++)
+            for (int col = 0; col < CircuitLayout.Lanes; col++)
             {
                 if (!CircuitLayout.HasChip(rowId, col))
                 {
@@ -989,18 +989,17 @@ public sealed class VisualsCanvas : FrameworkElement
             g.Freeze();
 
             var alpha = PsychedelicLayout.RingAlpha(_psyLevels[band]);
-            double ringWidth = 1.2;
             if (Halos)
             {
-                dc.DrawGeometry(null, Stroke(_colours[band], HaloAlpha(alpha), HaloWidth(ringWidth)), g);
+                dc.DrawGeometry(null, Stroke(_colours[band], HaloAlpha(alpha), HaloWidth(PsychedelicLayout.RingWidth)), g);
             }
-            dc.DrawGeometry(null, Stroke(_colours[band], alpha, ringWidth), g);
+            dc.DrawGeometry(null, Stroke(_colours[band], alpha, PsychedelicLayout.RingWidth), g);
         }
 
         int spokes = PsychedelicLayout.Symmetry(Symmetry);
 
         // Copies are capped at 24 because the tip arrays hold 24 copies per band.
-        int copies = Math.Min(24, PsychedelicLayout.Copies(spokes));
+        int copies = Math.Min(PsychedelicLayout.MaxCopies, PsychedelicLayout.Copies(spokes));
         int trails = PsychedelicLayout.Trails(detail, copies, n, 1, Quality);
         int count = PsychedelicLayout.Points(detail, copies, n, trails, 1, Quality);
         double spokesMinor = radius;
@@ -1134,7 +1133,7 @@ public sealed class VisualsCanvas : FrameworkElement
         {
             return;
         }
-        _flowerState.Step(dt, _colours.Length, sound.BeatFired, sound.Loud, 1.0);
+        _flowerState.Step(dt, _colours.Length, sound.BeatFired, sound.Loud, FlowersLayout.DefaultCount);
     }
 
     /// <summary>
@@ -1159,7 +1158,7 @@ public sealed class VisualsCanvas : FrameworkElement
         {
             // The same 0.01 fade cut is used below, so a band is marked only when at least one of
             // its blooms will draw.
-            var visible = FlowersLayout.Fade(FlowersLayout.Progress(bloom.Age, bloom.Life)) > 0.01;
+            var visible = FlowersLayout.Fade(FlowersLayout.Progress(bloom.Age, bloom.Life)) > FlowersLayout.FadeFloor;
             if (visible && bloom.Band >= 0 && bloom.Band < n)
             {
                 _flowerBandUsed[bloom.Band] = true;
@@ -1190,7 +1189,7 @@ public sealed class VisualsCanvas : FrameworkElement
                         }
                         double progress = FlowersLayout.Progress(bloom.Age, bloom.Life);
                         double fade = FlowersLayout.Fade(progress);
-                        if (fade <= 0.01)
+                        if (fade <= FlowersLayout.FadeFloor)
                         {
                             continue;
                         }
@@ -1255,12 +1254,11 @@ public sealed class VisualsCanvas : FrameworkElement
             }
             var level = sound.Level(b);
             var outlineAlpha = FlowersLayout.OutlineAlpha(level);
-            double outlineWidth = 1;
             if (Halos)
             {
-                dc.DrawGeometry(null, Stroke(_colours[b], HaloAlpha(outlineAlpha), HaloWidth(outlineWidth)), geo);
+                dc.DrawGeometry(null, Stroke(_colours[b], HaloAlpha(outlineAlpha), HaloWidth(FlowersLayout.OutlineWidth)), geo);
             }
-            dc.DrawGeometry(null, Stroke(_colours[b], outlineAlpha, outlineWidth), geo);
+            dc.DrawGeometry(null, Stroke(_colours[b], outlineAlpha, FlowersLayout.OutlineWidth), geo);
         }
 
         // The hearts geometry is only frozen and drawn when some bloom added to it.
@@ -1270,12 +1268,11 @@ public sealed class VisualsCanvas : FrameworkElement
             hearts.Freeze();
             byte centreGrey = (byte)Math.Round(FlowersLayout.HeartGrey(Light) * 255);
             var heartColor = Color.FromRgb(centreGrey, centreGrey, centreGrey);
-            var heartAlpha = 0.8;
             if (Halos)
             {
-                dc.DrawGeometry(null, Stroke(heartColor, FillHaloAlpha(heartAlpha), FillHaloWidth), hearts);
+                dc.DrawGeometry(null, Stroke(heartColor, FillHaloAlpha(FlowersLayout.HeartAlpha), FillHaloWidth), hearts);
             }
-            dc.DrawGeometry(Solid(heartColor, heartAlpha), null, hearts);
+            dc.DrawGeometry(Solid(heartColor, FlowersLayout.HeartAlpha), null, hearts);
         }
 
         dc.Pop();
@@ -1333,7 +1330,7 @@ public sealed class VisualsCanvas : FrameworkElement
         dc.DrawRectangle(Solid(ground, 0.95), null, new Rect(0, cy, w, Math.Max(0, h - cy)));
 
         // The tree count is capped at 11 because the tree arrays hold 11 entries.
-        int trees = Math.Min(11, ForestLayout.TreeCount(1.0));
+        int trees = Math.Min(ForestLayout.MaxTrees, ForestLayout.TreeCount(ForestLayout.DefaultCount));
         double wind = ForestLayout.Wind(t, sound.Mids);
         for (int j = 0; j < trees; j++)
         {
@@ -1352,7 +1349,7 @@ public sealed class VisualsCanvas : FrameworkElement
                 // The four tiers are closed and filled.
                 ctx.BeginFigure(new Point(x, cy), false, false);
                 ctx.LineTo(new Point(topX, topY), true, false);
-                for (int i = 0; i < 4; i++)
+                for (int i = 0; i < ForestLayout.Tiers; i++)
                 {
                     var (leftX, leftY, apexX, apexY, rightX, rightY) = ForestLayout.Tier(i, x, cy, th, lean, level);
                     ctx.BeginFigure(new Point(leftX, leftY), true, true);
@@ -1402,12 +1399,11 @@ public sealed class VisualsCanvas : FrameworkElement
             {
                 continue;
             }
-            var width = 1.2;
             if (Halos)
             {
-                dc.DrawGeometry(null, Stroke(_colours[band], HaloAlpha(alpha), HaloWidth(width)), geo);
+                dc.DrawGeometry(null, Stroke(_colours[band], HaloAlpha(alpha), HaloWidth(ForestLayout.TreeLineWidth)), geo);
             }
-            dc.DrawGeometry(null, Stroke(_colours[band], alpha, width), geo);
+            dc.DrawGeometry(null, Stroke(_colours[band], alpha, ForestLayout.TreeLineWidth), geo);
             // The slot is cleared once its outline is drawn.
             _forestTrees[j] = null;
         }
@@ -1503,13 +1499,11 @@ public sealed class VisualsCanvas : FrameworkElement
         // thin grey glass outline
         byte grey = (byte)Math.Round(LavaLayout.GlassGrey(Light) * 255.0);
         var glassColor = Color.FromRgb(grey, grey, grey);
-        double glassWidth = 2.0;
-        double glassAlpha = 0.35;
         if (Halos)
         {
-            dc.DrawRoundedRectangle(null, Stroke(glassColor, HaloAlpha(glassAlpha), HaloWidth(glassWidth)), glassRect, corner, corner);
+            dc.DrawRoundedRectangle(null, Stroke(glassColor, HaloAlpha(LavaLayout.GlassAlpha), HaloWidth(LavaLayout.GlassLine)), glassRect, corner, corner);
         }
-        dc.DrawRoundedRectangle(null, Stroke(glassColor, glassAlpha, glassWidth), glassRect, corner, corner);
+        dc.DrawRoundedRectangle(null, Stroke(glassColor, LavaLayout.GlassAlpha, LavaLayout.GlassLine), glassRect, corner, corner);
 
         for (int i = 0; i < count; i++)
         {
@@ -1554,14 +1548,13 @@ public sealed class VisualsCanvas : FrameworkElement
         var (baseX, baseY, baseW, baseH) = LavaLayout.Base(left, top, shellW, shellH);
         var baseRect = new Rect(baseX, baseY, Math.Max(0, baseW), Math.Max(0, baseH));
         // The modulo keeps the index in range for any non-empty palette.
-        var baseColor = _colours[2 % _colours.Length];
+        var baseColor = _colours[LavaLayout.BaseBand % _colours.Length];
         var baseAlpha = LavaLayout.BaseAlpha(sound.Bass);
-        var baseCorner = 8.0;
         if (Halos)
         {
-            dc.DrawRoundedRectangle(null, Stroke(baseColor, FillHaloAlpha(baseAlpha), FillHaloWidth), baseRect, baseCorner, baseCorner);
+            dc.DrawRoundedRectangle(null, Stroke(baseColor, FillHaloAlpha(baseAlpha), FillHaloWidth), baseRect, LavaLayout.BaseCorner, LavaLayout.BaseCorner);
         }
-        dc.DrawRoundedRectangle(Solid(baseColor, baseAlpha), null, baseRect, baseCorner, baseCorner);
+        dc.DrawRoundedRectangle(Solid(baseColor, baseAlpha), null, baseRect, LavaLayout.BaseCorner, LavaLayout.BaseCorner);
     }
 
     /// <summary>
@@ -1640,9 +1633,9 @@ public sealed class VisualsCanvas : FrameworkElement
             using (var ctx = g.Open())
             {
                 // The grid is 15 rows by 21 columns, the same as the wall build.
-                for (int cy = 0; cy < 15; cy++)
+                for (int cy = 0; cy < MazeBoard.Rows; cy++)
                 {
-                    for (int cx = 0; cx < 21; cx++)
+                    for (int cx = 0; cx < MazeBoard.Cols; cx++)
                     {
                         if (MazeLayout.WallBand(cx, cy, bandCount) != i || !_maze.HasPellet(cx, cy))
                         {
@@ -1695,7 +1688,7 @@ public sealed class VisualsCanvas : FrameworkElement
         // with two white eyes each.
         var gr = MazeLayout.GhostRadius(cell);
         var eyeBrush = Solid(Colors.White, 1.0);
-        for (int i = 0; i < 3; i++)
+        for (int i = 0; i < MazeBoard.GhostCount; i++)
         {
             var gh = _maze.Ghost(i);
             double gcx = left + MazeLayout.WalkerX(gh) * cell;
@@ -1710,7 +1703,7 @@ public sealed class VisualsCanvas : FrameworkElement
                 ctx.BeginFigure(new Point(gcx - gr, domeY), true, true);
                 ctx.ArcTo(new Point(gcx + gr, domeY), new Size(gr, gr), 0, false, SweepDirection.Clockwise, true, false);
                 ctx.LineTo(new Point(gcx + gr, bottom), true, false);
-                for (int b = 0; b < 3; b++)
+                for (int b = 0; b < MazeLayout.HemWaves; b++)
                 {
                     double x0 = MazeLayout.HemX(gcx, gr, b);
                     double x1 = MazeLayout.HemX(gcx, gr, b + 1);
@@ -1753,9 +1746,9 @@ public sealed class VisualsCanvas : FrameworkElement
             var any = false;
             using (var ctx = g.Open())
             {
-                for (int cy = 0; cy < 15; cy++)
+                for (int cy = 0; cy < MazeBoard.Rows; cy++)
                 {
-                    for (int cx = 0; cx < 21; cx++)
+                    for (int cx = 0; cx < MazeBoard.Cols; cx++)
                     {
                         if (MazeLayout.WallBand(cx, cy, bandCount) != i || !_maze.IsWall(cx, cy))
                         {
@@ -1822,7 +1815,7 @@ public sealed class VisualsCanvas : FrameworkElement
         if (sizeSun > 0)
         {
             // In light mode the sun takes palette colour 4; in dark mode it is a fixed light grey.
-            var sunColor = Light ? _colours[4] : Color.FromRgb(0xe6, 0xe6, 0xe6);
+            var sunColor = Light ? _colours[OceanLayout.SunBand] : Color.FromRgb(0xe6, 0xe6, 0xe6);
             var sunCenter = new Point(OceanLayout.SunX(w), OceanLayout.SunY(h));
             if (Halos)
             {
@@ -1916,7 +1909,7 @@ public sealed class VisualsCanvas : FrameworkElement
         var rocks = new StreamGeometry() { FillRule = FillRule.Nonzero };
         using (var ctx = rocks.Open())
         {
-            for (int r = 0; r < 7; r++)
+            for (int r = 0; r < OceanLayout.RockCount; r++)
             {
                 var (rx, ry, rxs, rys) = OceanLayout.Rock(r, w, h);
                 OceanEllipse(ctx, rx, ry, rxs, rys);
@@ -1930,7 +1923,7 @@ public sealed class VisualsCanvas : FrameworkElement
         dc.DrawGeometry(Solid(Color.FromRgb(rockGrey, rockGrey, rockGrey), 0.95), null, rocks);
 
         var borderAlpha = OceanLayout.EdgeAlpha(sound.Highs);
-        var borderColor = _colours[10];
+        var borderColor = _colours[OceanLayout.EdgeBand];
         if (Halos)
         {
             dc.DrawGeometry(null, Stroke(borderColor, HaloAlpha(borderAlpha), HaloWidth(1.0)), rocks);

@@ -18,8 +18,8 @@ public partial class VisualsWindow : Window
     /// <summary>
     /// Reused by every read, so no frame allocates its own buffers.
     /// </summary>
-    private readonly float[] _bands = new float[33];
-    private readonly float[] _wave = new float[128];
+    private readonly float[] _bands = new float[VisualSound.BandCount];
+    private readonly float[] _wave = new float[VisualSound.WaveLength];
     private readonly float[] _sides = new float[2];
     private readonly Stopwatch _clock = Stopwatch.StartNew();
     private double _lastFrame;
@@ -178,7 +178,7 @@ public partial class VisualsWindow : Window
         var followGlow = FollowGlowKey.IsChecked ?? false;
         // Example: with cycling on and _animation at 50, the colour turn from cycling is 2, before
         // the glow turn is added.
-        Picture.Cycle = (CycleKey.IsChecked == true && !reduce ? _animation * 0.04 : 0)
+        Picture.Cycle = (CycleKey.IsChecked == true && !reduce ? _animation * VisualColours.CycleTurnsPerSecond : 0)
             + VisualControls.GlowTurn(followGlow, _model.MusicGlow.State);
         var plan = _planner.Plan;
         // The picture only ever gets values inside each control's clamped range.

@@ -17,7 +17,7 @@ public sealed class OceanScene
     private readonly OceanForestRandom _random;
     private int _count;
     private readonly OceanFoam[] _foam = new OceanFoam[Limit];
-    public OceanScene(ulong seed = 0x2545f4914f6cdd1d)
+    public OceanScene(ulong seed = OceanForestRandom.EngineSeed)
     { _random = new OceanForestRandom(seed); }
 
     public void Step(double dt, IReadOnlyList<double> levels, double loud)
