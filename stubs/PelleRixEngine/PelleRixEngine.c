@@ -2,7 +2,7 @@
  * PelleRixEngine.c - a plain stand-in of the native engine (PelleRixEngine.dll), for running the
  * managed code off Windows. There is no real audio: it offers a fixed set of pretend outputs and
  * apps, keeps routes in a table and reports them running, and computes the helpers the managed
- * code calls. Written from the callers in 001_PelleRixWinCore/src/Engine/NativeMethods.cs; the
+ * code calls. Written from the callers in PelleRix.Win.Core/src/Engine/NativeMethods.cs; the
  * enum numbers are the ones in EngineTypes.cs. Licence keys and tokens are always refused.
  *
  * Built as libPelleRixEngine.so by the test project: gcc -shared -fPIC -O2 ... -lm
